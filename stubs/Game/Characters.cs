@@ -433,28 +433,26 @@ public class ZSyncAnimation : MonoBehaviour, IMonoUpdater
     public static readonly List<IMonoUpdater> Instances = new List<IMonoUpdater>();
     ZNetView m_nview; Animator m_animator;
     public int Steps;
-    static readonly int s_forward = ZSyncAnimationHashes.Forward, s_sideway = ZSyncAnimationHashes.Sideway;
     private void Awake() { m_nview = GetComponent<ZNetView>(); m_animator = GetComponentInChildren<Animator>(); Instances.Add(this); }
     private void OnDestroy() => Instances.Remove(this);
     public void SetTrigger(string name) { RPC_SetTrigger(ZDOMan.GetSessionID(), name); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_SetTrigger(long sender, string name) { if (m_animator != null) m_animator.SetTrigger(name); }
-    /// <summary>Copies the synced walk values into the animator.</summary>
+    /// <summary>Copies the synced animator values (stored under 438569 + the parameter hash) into the animator.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
         Steps++;
-        if (m_nview == null || m_nview.GetZDO() == null || m_animator == null) return;
+        if (m_nview == null || m_nview.GetZDO() == null || m_animator == null || m_nview.IsOwner()) return;
         var z = m_nview.GetZDO();
-        m_animator.SetFloat(s_forward, z.GetFloat(s_forward, 0f));
-        m_animator.SetFloat(s_sideway, z.GetFloat(s_sideway, 0f));
+        foreach (var p in m_animator.parameters)
+        {
+            if (p.type == AnimatorControllerParameterType.Float) m_animator.SetFloat(p.nameHash, z.GetFloat(438569 + p.nameHash, 0f));
+            else if (p.type == AnimatorControllerParameterType.Bool) m_animator.SetBool(p.nameHash, z.GetInt(438569 + p.nameHash, 0) != 0);
+        }
     }
     public void CustomUpdate(float deltaTime, float time) { }
     public void CustomLateUpdate(float deltaTime) { }
-}
-internal static class ZSyncAnimationHashes
-{
-    public static readonly int Forward = "forward_speed".GetStableHashCode(), Sideway = "sideway_speed".GetStableHashCode();
 }
 
 public class ZSyncTransform : MonoBehaviour { public bool m_syncPosition = true; }
