@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public static class GameWorld
+public static partial class GameWorld
 {
     public static readonly Vector3 SpawnPoint = new Vector3(0f, 0f, 0f);
     static Mesh s_box;
@@ -123,10 +123,13 @@ public static class GameWorld
         ZNetScene.instance.GetPrefab("piece_chest_wood").AddComponent<Container>();
         PiecePrefab("piece_groundtorch_wood", new Vector3(0.2f, 1.5f, 0.2f), 50f);
         ZNetScene.instance.GetPrefab("piece_groundtorch_wood").AddComponent<Fire>();
-        ExtraPrefabs?.Invoke();
+        CrowdPrefabs(); BuildingPrefabs(); EventPrefabs(); PlayPrefabs();
     }
-    /// <summary>Further prefabs added by the parts of the stand-in that need them.</summary>
-    public static event Action ExtraPrefabs;
+    // Further prefabs, each group in its own file.
+    static partial void CrowdPrefabs();
+    static partial void BuildingPrefabs();
+    static partial void EventPrefabs();
+    static partial void PlayPrefabs();
 
     /// <summary>Makes the client world: session, scene, terrain, time, interface, camera.</summary>
     public static void Create(PlayerProfile profile)

@@ -46,9 +46,17 @@ public static partial class Program
             case "goto":
                 me.transform.position = Ground(w[1], w[2]);
                 return true;
-            default: return false;
+            default:
+                bool handled = false;
+                CrowdCommand(w, ref handled); BuildingCommand(w, ref handled); EventCommand(w, ref handled); PlayCommand(w, ref handled);
+                return handled;
         }
     }
+    // Further input lines, each group in its own file.
+    static partial void CrowdCommand(string[] w, ref bool handled);
+    static partial void BuildingCommand(string[] w, ref bool handled);
+    static partial void EventCommand(string[] w, ref bool handled);
+    static partial void PlayCommand(string[] w, ref bool handled);
 }
 
 public partial class Server

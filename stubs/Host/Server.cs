@@ -47,8 +47,13 @@ public partial class Server
         m_rpc.Register<ZPackage>("ZDOData", RPC_ZDOData);
         m_rpc.Register<int>("MelteVanHello", (r, v) => { m_crowd = true; foreach (var b in Bots) b.Sent = false; SendCfg(); System.Console.WriteLine("[server] crowd hello v" + v); });
         m_rpc.Register<ZPackage>("MelteVanUp", RPC_Up);
-        RegisterEvents();
+        RegisterEvents(); RegisterVoice(); RegisterCinema();
     }
+    // The other parts of the server stand-in, each in its own file.
+    partial void RegisterVoice();
+    partial void RegisterCinema();
+    partial void UpdateVoice();
+    partial void UpdateCinema();
     public ZRpc Rpc => m_rpc;
     public bool IsAdmin => Settings.TryGetValue("admin", out var a) && a == "1";
 
@@ -147,7 +152,7 @@ public partial class Server
             foreach (var b in Bots) { pl.Write(b.Name); pl.Write(b.Id.UserID); pl.Write(b.Id); pl.Write(true); pl.Write(b.Pos); }
             m_rpc.Invoke("PlayerList", pl);
         }
-        UpdateEvents();
+        UpdateEvents(); UpdateVoice(); UpdateCinema();
         if (!m_crowd || now < m_nextCrowd) return;
         float dt = 0.13f;
         m_nextCrowd = now + dt;
