@@ -100,7 +100,7 @@ namespace UnityEngine
             }
         }
         public bool isActiveAndEnabled => m_enabled && m_go != null && m_go.activeInHierarchy;
-        internal bool m_awoken, m_started, m_enabledCalled;
+        internal bool m_awoken, m_started, m_enabledCalled, m_inList;
     }
 
     [AttributeUsage(AttributeTargets.Class)]

@@ -76,7 +76,8 @@ namespace UnityEngine
             if (!b.m_awoken) { Activate(b); return; }
             if (b.m_enabledCalled) return;
             b.m_enabledCalled = true;
-            if (!s_behaviours.Contains(b)) s_behaviours.Add(b);
+            if (!b.m_inList) { b.m_inList = true; s_behaviours.Add(b); }
+            if (!b.m_started) s_toStart.Add(b);
             Call(b, "OnEnable");
         }
         internal static void CallDisable(Behaviour b)
@@ -91,7 +92,7 @@ namespace UnityEngine
         internal static void DestroyNow(Object o)
         {
             o.OnDestroyNow();
-            s_behaviours.RemoveAll(b => b.m_destroyed);
+            if (s_behaviours.RemoveAll(b => b.m_destroyed) > 0) s_toStart.RemoveAll(b => b.m_destroyed);
             s_invokes.RemoveAll(i => i.mb.m_destroyed);
         }
 
@@ -141,7 +142,7 @@ namespace UnityEngine
             }
             return g;
         }
-        static readonly HashSet<string> s_skip = new HashSet<string> { "m_go", "m_id", "m_destroyed", "m_coroutines", "m_awoken", "m_started", "m_enabledCalled" };
+        static readonly HashSet<string> s_skip = new HashSet<string> { "m_go", "m_id", "m_destroyed", "m_coroutines", "m_awoken", "m_started", "m_enabledCalled", "m_inList" };
         static void CopyFields(Component s, Component d, Dictionary<Object, Object> map)
         {
             for (Type t = s.GetType(); t != null && t != typeof(Object); t = t.BaseType)
@@ -217,27 +218,37 @@ namespace UnityEngine
             OnFrameStart?.Invoke();
         }
 
-        static List<Behaviour> Live()
+        static readonly List<Behaviour> s_toStart = new List<Behaviour>();
+        /// <summary>The enabled behaviours that have this message, in execution order (stable).</summary>
+        static List<Behaviour> Live(string message)
         {
-            var l = s_behaviours.Where(b => !b.m_destroyed && b.m_enabledCalled && b.isActiveAndEnabled).ToList();
+            var l = new List<Behaviour>();
+            foreach (var b in s_behaviours)
+                if (!b.m_destroyed && b.m_enabledCalled && Method(b.GetType(), message) != null && b.isActiveAndEnabled) l.Add(b);
             return l.OrderBy(b => Order(b.GetType())).ToList();
         }
         static void Each(string message)
         {
-            foreach (var b in Live())
+            foreach (var b in Live(message))
             {
-                if (b.m_destroyed || !b.isActiveAndEnabled) continue;
-                if (message != "Start" && !b.m_started) continue;
+                if (b.m_destroyed || !b.isActiveAndEnabled || !b.m_started) continue;
                 Call(b, message);
             }
         }
         internal static void RunStarts()
         {
-            foreach (var b in Live())
-                if (!b.m_started && b.isActiveAndEnabled && !b.m_destroyed) { b.m_started = true; Call(b, "Start"); }
+            if (s_toStart.Count == 0) return;
+            var l = s_toStart.OrderBy(b => Order(b.GetType())).ToList(); s_toStart.Clear();
+            foreach (var b in l)
+            {
+                if (b.m_started || b.m_destroyed) continue;
+                if (!b.isActiveAndEnabled) { s_toStart.Add(b); continue; }
+                b.m_started = true; Call(b, "Start");
+            }
         }
         internal static void RunFixed()
         {
+            RunStarts();
             float dt = Time.fixedDeltaTime;
             int steps = 0;
             while (Time.s_fixedTime + dt <= Time.s_time && steps < 5)
@@ -277,7 +288,7 @@ namespace UnityEngine
         }
         static void Coroutines(bool endOfFrame)
         {
-            foreach (var b in s_behaviours.OfType<MonoBehaviour>().ToList())
+            foreach (var b in s_behaviours.OfType<MonoBehaviour>().Where(m => m.m_coroutines.Count > 0).ToList())
             {
                 if (b.m_destroyed || !b.gameObject.activeInHierarchy) continue;
                 foreach (var c in b.m_coroutines.ToList())
