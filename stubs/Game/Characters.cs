@@ -120,6 +120,7 @@ public class Character : MonoBehaviour, IMonoUpdater
         {
             // bosses get tougher with the players near them
             int n = Game.instance.GetPlayerDifficulty(transform.position);
+            LastDifficulty = n;
             dmg /= 1f + 0.3f * (n - 1);
         }
         LastDamage = dmg;
@@ -127,6 +128,7 @@ public class Character : MonoBehaviour, IMonoUpdater
         if (GetHealth() <= 0f) OnDeath();
     }
     public float LastDamage;
+    public int LastDifficulty;
     protected virtual void OnDeath()
     {
         var drop = GetComponent<CharacterDrop>();
