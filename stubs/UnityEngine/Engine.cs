@@ -234,7 +234,7 @@ namespace UnityEngine
         internal static void RunStarts()
         {
             foreach (var b in Live())
-                if (!b.m_started && b.isActiveAndEnabled && !b.m_destroyed) { b.m_started = true; Call(b, "Start"); }
+                if (!b.m_started && b.isActiveAndEnabled && !b.m_destroyed) { b.m_started = true; if (Call(b, "Start") is IEnumerator co && b is MonoBehaviour mb) mb.StartCoroutine(co); }
         }
         internal static void RunFixed()
         {
