@@ -243,7 +243,8 @@ namespace UnityEngine
             {
                 if (b.m_started || b.m_destroyed) continue;
                 if (!b.isActiveAndEnabled) { s_toStart.Add(b); continue; }
-                b.m_started = true; Call(b, "Start");
+                b.m_started = true;
+                if (Call(b, "Start") is IEnumerator co && b is MonoBehaviour mb) mb.StartCoroutine(co);
             }
         }
         internal static void RunFixed()
