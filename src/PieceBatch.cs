@@ -69,18 +69,21 @@ public static class PieceBatch
     private static void Bake(Cell c)
     {
         List<GameObject> gos = new List<GameObject>();
+        int pieces = 0;
         foreach (WearNTear w in c.Pieces)
         {
             // Pieces already gone are skipped; the renderers come from the piece and its children.
             if (w == null) continue;
+            int before = gos.Count;
             foreach (MeshRenderer r in w.GetComponentsInChildren<MeshRenderer>())
                 if (!r.isPartOfStaticBatch) gos.Add(r.gameObject);
+            if (gos.Count > before) pieces++;
         }
         if (gos.Count < 2) return;
         GameObject root = new GameObject("PieceBatch");
         StaticBatchingUtility.Combine(gos.ToArray(), root);
-        Baked += gos.Count;
+        Baked += pieces;
         Batches++;
-        CrowdPlugin.Log.LogInfo("Gebaeude backen: " + gos.Count + " Teile zu einem Stapel gebacken (gesamt " + Baked + " in " + Batches + ")");
+        CrowdPlugin.Log.LogInfo("Gebaeude backen: " + pieces + " Teile (" + gos.Count + " Renderer) zu einem Stapel gebacken (gesamt " + Baked + " in " + Batches + ")");
     }
 }

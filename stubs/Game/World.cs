@@ -242,6 +242,7 @@ public class WearNTear : MonoBehaviour
     ZNetView m_nview;
     (int, int, int) m_cell;
     bool m_destroying;
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();

@@ -115,6 +115,7 @@ public static partial class Program
             case "screen":
                 foreach (var s in GUI.LastFrame) System.Console.Out.WriteLine("[screen] " + s);
                 System.Console.Out.WriteLine("[screen] " + Graphics.Summary());
+                System.Console.Out.WriteLine("[screen] " + Physics.Summary());
                 return true;
             case "quit": Engine.QuitRequested = true; return true;
             case "server": return s_server.HostCommand(w.Skip(1).ToArray());

@@ -107,7 +107,7 @@ namespace UnityEngine
             if (src == null)
             {
                 Object a = orig.CloneShallow(); a.m_id = new Object().m_id; a.name = orig.name + "(Clone)";
-                if (a is Mesh mesh) mesh.CopyArrays();
+                if (a is Mesh mesh) { mesh.CopyArrays(); Mesh.Live++; }
                 return a;
             }
             var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);

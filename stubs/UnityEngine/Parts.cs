@@ -12,11 +12,24 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Bounds bounds => new Bounds(transform.position, Vector3.one);
+        public virtual Bounds bounds => new Bounds(transform.position, Vector3.one);
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
     public class CapsuleCollider : Collider { public float radius { get; set; } = 0.5f; public float height { get; set; } = 2f; }
-    public class BoxCollider : Collider { public Vector3 size { get; set; } = Vector3.one; }
+    public class BoxCollider : Collider
+    {
+        public Vector3 size { get; set; } = Vector3.one;
+        /// <summary>The world box around the collider's corners.</summary>
+        public override Bounds bounds
+        {
+            get
+            {
+                var m = transform.localToWorldMatrix; var b = new Bounds(m.MultiplyPoint3x4(Vector3.zero), Vector3.zero);
+                for (int i = 0; i < 8; i++) b.Encapsulate(m.MultiplyPoint3x4(Vector3.Scale(size * 0.5f, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+                return b;
+            }
+        }
+    }
     public class SphereCollider : Collider { public float radius { get; set; } = 0.5f; }
     public class MeshCollider : Collider { public Mesh sharedMesh { get; set; } }
 
@@ -83,6 +96,12 @@ namespace UnityEngine
         }
         public static bool GetIgnoreCollision(Collider a, Collider b) => Ignored.Contains((Math.Min(a.GetInstanceID(), b.GetInstanceID()), Math.Max(a.GetInstanceID(), b.GetInstanceID())));
         public static void SyncTransforms() { }
+        /// <summary>A one-line count of the bodies on active objects, and how many of them are simulated (not kinematic).</summary>
+        public static string Summary()
+        {
+            var all = Object.FindObjectsOfType<Rigidbody>();
+            return "physics: bodies " + all.Length + " (simulated " + all.Count(r => !r.isKinematic) + ")";
+        }
     }
     public struct LayerMask
     {

@@ -89,7 +89,10 @@ namespace UnityEngine
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public int bindposeCount => bindposes.Length;
         public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
-        public Mesh() { name = ""; }
+        /// <summary>Meshes made and not yet destroyed.</summary>
+        public static int Live { get; internal set; }
+        public Mesh() { name = ""; Live++; }
+        internal override void OnDestroyNow() { if (!m_destroyed) Live--; base.OnDestroyNow(); }
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set { m_vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
         public Vector3[] normals { get => (Vector3[])m_normals.Clone(); set => m_normals = (Vector3[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])m_uv.Clone(); set => m_uv = (Vector2[])value.Clone(); }
@@ -419,7 +422,7 @@ namespace UnityEngine
     /// <summary>Counts of what the frame would have drawn (no renderer here).</summary>
     public static class Graphics
     {
-        public static int MeshDraws, Instances, LastMeshDraws, LastInstances, LastRenderers, LastShadowCasters, LastBatched, StaticBatches;
+        public static int MeshDraws, Instances, LastMeshDraws, LastInstances, LastRenderers, LastShadowCasters, LastBatched, StaticBatches, LastCanvases;
         public static long TotalInstanced;
         public static void DrawMesh(Mesh mesh, Matrix4x4 m, Material mat, int layer) { MeshDraws++; Instances++; }
         public static void DrawMesh(Mesh mesh, Matrix4x4 m, Material mat, int layer, Camera cam, int sub, MaterialPropertyBlock b, ShadowCastingMode sc, bool rs) { MeshDraws++; Instances++; }
@@ -429,22 +432,23 @@ namespace UnityEngine
         public static void DrawMeshInstanced(Mesh mesh, int sub, Material mat, Matrix4x4[] m, int count) { MeshDraws++; Instances += count; TotalInstanced += count; }
         public static void DrawMeshInstanced(Mesh mesh, int sub, Material mat, List<Matrix4x4> m, MaterialPropertyBlock b, ShadowCastingMode sc, bool rs, int layer) { MeshDraws++; Instances += m.Count; TotalInstanced += m.Count; }
         public static void DrawMesh(Mesh mesh, Matrix4x4 m, Material mat, int layer, Camera cam, int sub, MaterialPropertyBlock b, bool castShadows, bool rs) { MeshDraws++; Instances++; }
-        /// <summary>End of frame: counts the renderers that would be drawn (static batches as one draw each).</summary>
+        /// <summary>End of frame: counts the renderers that would be drawn (static batches as one draw each), the shadow casters among all
+        /// of them (batched ones too) and the canvases drawn.</summary>
         internal static void EndFrame()
         {
             int renderers = 0, casters = 0, batched = 0;
             foreach (var r in Object.FindObjectsOfType<Renderer>())
             {
                 if (!r.enabled || r.forceRenderingOff) continue;
+                if (r.shadowCastingMode != ShadowCastingMode.Off) casters++;
                 if (r.isPartOfStaticBatch) { batched++; continue; }
                 renderers++;
-                if (r.shadowCastingMode != ShadowCastingMode.Off) casters++;
             }
-            LastRenderers = renderers; LastShadowCasters = casters; LastBatched = batched;
+            LastRenderers = renderers; LastShadowCasters = casters; LastBatched = batched; LastCanvases = Object.FindObjectsOfType<Canvas>().Length;
             LastMeshDraws = MeshDraws; LastInstances = Instances; MeshDraws = 0; Instances = 0;
         }
-        /// <summary>A one-line summary of the last frame's drawing.</summary>
-        public static string Summary() => $"draw: renderers {LastRenderers} (shadow casters {LastShadowCasters}, static batched {LastBatched} in {StaticBatches} batches), mesh draws {LastMeshDraws}, instances {LastInstances}";
+        /// <summary>A one-line summary of the last frame's drawing, and the meshes alive.</summary>
+        public static string Summary() => $"draw: renderers {LastRenderers} (shadow casters {LastShadowCasters}, static batched {LastBatched} in {StaticBatches} batches), mesh draws {LastMeshDraws}, instances {LastInstances}, canvases {LastCanvases}, meshes {Mesh.Live}";
     }
 }
 
