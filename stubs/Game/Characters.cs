@@ -235,7 +235,6 @@ public class Player : Humanoid
     public bool InCutscene() => false;
     public void SetPVP(bool v)
     {
-        if (!v && !CanSwitchPVP()) return;
         m_pvp = v; m_nview?.GetZDO()?.Set(ZDOVars.s_pvp, v);
     }
     public override bool IsPVPEnabled() => m_nview != null && m_nview.GetZDO() != null && !m_nview.IsOwner() ? m_nview.GetZDO().GetBool(ZDOVars.s_pvp) : m_pvp;

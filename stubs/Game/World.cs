@@ -148,8 +148,19 @@ public class Game : MonoBehaviour
     public static Game instance;
     public float m_difficultyScaleRange = 200f;
     PlayerProfile m_profile;
+    public float m_loadTime = 1f;
+    float m_spawnAt = -1f;
     private void Awake() { instance = this; }
     public void SetProfile(PlayerProfile p) { m_profile = p; }
+    /// <summary>Spawns the local player once the server connection is up and the world has loaded (m_loadTime), and again that long after a death.</summary>
+    private void Update()
+    {
+        if (Player.m_localPlayer != null) { m_spawnAt = -1f; return; }
+        var peer = ZNet.instance != null ? ZNet.instance.GetServerPeer() : null;
+        if (peer == null || !peer.IsReady()) return;
+        if (m_spawnAt < 0f) m_spawnAt = Time.time + m_loadTime;
+        else if (Time.time >= m_spawnAt) GameWorld.SpawnPlayer();
+    }
     public PlayerProfile GetPlayerProfile() => m_profile;
     /// <summary>Players near a point, for boss difficulty.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

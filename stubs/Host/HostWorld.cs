@@ -49,6 +49,7 @@ public static partial class Program
             default:
                 bool handled = false;
                 CrowdCommand(w, ref handled); BuildingCommand(w, ref handled); EventCommand(w, ref handled); PlayCommand(w, ref handled);
+                CinemaCommand(w, ref handled);
                 return handled;
         }
     }
@@ -57,6 +58,7 @@ public static partial class Program
     static partial void BuildingCommand(string[] w, ref bool handled);
     static partial void EventCommand(string[] w, ref bool handled);
     static partial void PlayCommand(string[] w, ref bool handled);
+    static partial void CinemaCommand(string[] w, ref bool handled);
 }
 
 public partial class Server

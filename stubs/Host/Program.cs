@@ -52,8 +52,8 @@ public static partial class Program
         if (mic != "") Microphone.Source = Wav(mic);
         ZNet.instance.Connect(client, profile.GetName());
 
-        Player me = GameWorld.SpawnPlayer();
-        s_server.ClientPos = me.transform.position;
+        // the game spawns the local player once connected (Game.Update)
+        s_server.ClientPos = GameWorld.SpawnPoint;
         s_server.SetBots(int.Parse(Arg(args, "-bots", "0")));
         float minimapAt = 2f;
         if (Arg(args, "-crowd_control", "") != "") BotController.File = Arg(args, "-crowd_control", "");
@@ -71,7 +71,8 @@ public static partial class Program
         while (!Engine.QuitRequested)
         {
             double start = clock.Elapsed.TotalSeconds;
-            Input(s_lines);
+            // the user's hands start with the player (or after 5 s without one)
+            if (Player.m_localPlayer != null || Time.realtimeSinceStartup > 5f) Input(s_lines);
             if (Engine.QuitRequested) break;
             Engine.RunFrame();
             s_server.Update();
