@@ -404,7 +404,7 @@ namespace MelteVan
         {
             // uid -1 is kept for the local loopback stream. Blocks are fed to it with F_Group,
             // sequence 0 and a zero position.
-            if (s_local == null) { s_local = new VoiceStream(-1) { Name = "you (mic test)" }; s_streams[-1] = s_local; }
+            if (s_local == null || !s_streams.ContainsKey(-1)) { s_local = new VoiceStream(-1) { Name = "you (mic test)" }; s_streams[-1] = s_local; }
             // The block is copied into a fresh array with the codec byte appended, because s_cap
             // is reused.
             var d = new byte[n + 1]; Array.Copy(buf, d, n);

@@ -48,7 +48,7 @@ public static partial class Program
                 return true;
             default:
                 bool handled = false;
-                CrowdCommand(w, ref handled); BuildingCommand(w, ref handled); EventCommand(w, ref handled); PlayCommand(w, ref handled);
+                CrowdCommand(w, ref handled); BuildingCommand(w, ref handled); EventCommand(w, ref handled); PlayCommand(w, ref handled); VoiceCommand(w, ref handled);
                 return handled;
         }
     }
@@ -57,6 +57,7 @@ public static partial class Program
     static partial void BuildingCommand(string[] w, ref bool handled);
     static partial void EventCommand(string[] w, ref bool handled);
     static partial void PlayCommand(string[] w, ref bool handled);
+    static partial void VoiceCommand(string[] w, ref bool handled);
 }
 
 public partial class Server
