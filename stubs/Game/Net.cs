@@ -490,7 +490,7 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public void ClaimOwnership() { if (IsValid() && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
-    public void ResetZDO() { m_zdo = null; }
+    public void ResetZDO() { if (m_zdo != null) m_zdo.Created = false; m_zdo = null; }
     internal void SetZDO(ZDO z) { m_zdo = z; }
     public void Destroy() { ZNetScene.instance?.Destroy(gameObject); }
     /// <summary>Routed calls on this object run at once for the owner (one client here).</summary>

@@ -68,7 +68,7 @@ public partial class Server
         {
             case "bots": SetBots(int.Parse(w[1])); return true;
             case "set": Settings[w[1]] = string.Join(" ", w.Skip(2)); SendCfg(); return true;
-            default: return false;
+            default: return CrowdHostCommand(w);
         }
     }
     /// <summary>An object owned by another user, sent to the client as a new ZDO.</summary>

@@ -86,6 +86,7 @@ public partial class Server
     {
         pkg.ReadZDOID(); LastUpPos = pkg.ReadVector3();
         Uploads++;
+        ReadUpRest(pkg);
     }
 
     // ---- bots ----
@@ -98,7 +99,7 @@ public partial class Server
             int i = Bots.Count;
             var b = new Bot
             {
-                Slot = NextSlot(), Id = new ZDOID(ServerUid + 1 + i, m_nextId++), Name = "Bot" + (i + 1),
+                Slot = NextSlot(), Id = new ZDOID(ServerUid + m_nextId++, 1), Name = "Bot" + (i + 1),
                 Radius = 6f + (i * 37 % 100) / 100f * (maxRadius - 6f), Angle = i * 2.4f, Speed = 1.2f + (i % 3),
             };
             b.NextTrig = Time.time + 1f + i % 5;
@@ -133,9 +134,10 @@ public partial class Server
         b.Angle += b.Speed / Math.Max(3f, b.Radius) * dt;
         Vector3 c = new Vector3(ClientPos.x, 0, ClientPos.z);
         var p = c + new Vector3(Mathf.Cos(b.Angle), 0, Mathf.Sin(b.Angle)) * b.Radius;
-        p.y = WorldGenerator.instance.GetHeight(p.x, p.z);
+        p.y = WorldGenerator.instance.GetHeight(p.x, p.z) + b.Y;
         b.Yaw = (Mathf.Atan2(-Mathf.Sin(b.Angle), Mathf.Cos(b.Angle)) * Mathf.Rad2Deg + 360f) % 360f;
         b.Pos = p;
+        if (!b.Parent.IsNone()) SendCarrier(b);
     }
 
     /// <summary>Runs each frame: reads the socket until empty, moves the bots, sends crowd packets and the player list.</summary>

@@ -300,7 +300,7 @@ namespace UnityEngine
         {
             get
             {
-                var a = new double[16]; for (int i = 0; i < 16; i++) a[i] = this[i % 4, i / 4];
+                var a = new double[16]; for (int i = 0; i < 16; i++) a[i] = this[i / 4, i % 4];
                 var inv = new double[16];
                 for (int i = 0; i < 4; i++) inv[i * 4 + i] = 1;
                 for (int c = 0; c < 4; c++)
