@@ -63,8 +63,9 @@ public class BenchTests
     {
         var r = new HostRun().Run("-crowd_lowend 0 -crowd_fpscap 20", "wait 3", "quit");
         r.Contains("Bildrate begrenzt auf 20");
-        // 3 s at 20 frames a second (the host alone runs 60)
-        Assert.InRange(Frames(r), 20, 63);
+        // about 4 s (the player comes 1 s after the connection, then 3 s) at 20 frames a
+        // second; the host alone runs 60
+        Assert.InRange(Frames(r), 20, 110);
     }
 
     [Fact]
