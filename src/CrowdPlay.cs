@@ -138,10 +138,11 @@ public class CrowdPlay : MonoBehaviour
         IEnumerator[] stages;
         switch (name)
         {
-            // Basis: 10000 Teile, dann die Bildraten-Phasen, dann ein Viertel der tragenden Platten mit 20/s abreissen
+            // Basis: 10000 Teile, dann die Bildraten-Phasen (ohne Aenderung, Schatten ab 40 m, Instancing),
+            // dann ein Viertel der tragenden Platten mit 20/s abreissen
             case "Basis":
                 stages = new[] { CrowdBase.Build(c, 10000, MsPerFrame, st), Note("Phasen (je 14 s)"),
-                    CrowdBase.PhaseExperiment("base,s40,s25,inst"), Note("Raid"), CrowdBase.Raid(0.25f, 20f) };
+                    CrowdBase.PhaseExperiment("base,s40,inst"), Note("Raid"), CrowdBase.Raid(0.25f, 20f) };
                 break;
             case "Feuer": stages = new[] { CrowdFire.Run(c, 5f, 60f, 120f) }; break;
             case "Wald": stages = new[] { CrowdForest.Build(c, 100, MsPerFrame, st), Note("Faellen"), CrowdForest.Run(c, 3f, 5f, 120f) }; break;

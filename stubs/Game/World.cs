@@ -238,6 +238,7 @@ public class WearNTear : MonoBehaviour
     public EffectList m_hitEffect = new EffectList();
     public GameObject m_fragmentRoot;
     public float m_support = 1f;
+    public bool m_needsSupport = true;
     public static int Destroyed, Fragments, CoverUpdates;
     ZNetView m_nview;
     (int, int, int) m_cell;
@@ -267,7 +268,7 @@ public class WearNTear : MonoBehaviour
     {
         if (m_destroying) return;
         float ground = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(transform.position) : 0f;
-        if (transform.position.y - ground < 0.6f) { m_support = 1f; return; }
+        if (!m_needsSupport || transform.position.y - ground < 0.6f) { m_support = 1f; return; }
         float best = 0f;
         var c = m_cell;
         for (int dx = -1; dx <= 1; dx++) for (int dy = -1; dy <= 1; dy++) for (int dz = -1; dz <= 1; dz++)
