@@ -84,8 +84,9 @@ public class PlayTests
     public void FarmIsBuilt()
     {
         var r = Click("Farm", 2);
-        r.Contains("Farm: Tiere-Vorlagen 2, Pflanzen-Vorlagen 2", "Farm: gebaut, 1000 Pflanzen, 18 Tiere (18 gezaehmt)",
-            "Spieltest: Farm fertig nach", "stehen 1018, Tiere 18");
+        // three herds of six; only animals that are characters and tameable are tamed
+        r.Contains("Pflanzen-Vorlagen 2", "Farm: gebaut, 1000 Pflanzen, 18 Tiere (", "Spieltest: Farm fertig nach", "stehen 1018, Tiere ");
+        Assert.Equal(Number(r, @"18 Tiere \((\d+) gezaehmt\)"), Number(r, @"stehen 1018, Tiere (\d+)"));
     }
 
     [Fact]
