@@ -13,7 +13,7 @@ public class PlayTests
     /// <summary>Opens the panel, clicks one test, lets it run, stops it and shows the panel.</summary>
     static HostRun Click(string test, float seconds, params string[] before) =>
         new HostRun().Run(Args, before.Concat(new[] { "wait 2", "key F7", "click " + test, "wait " + seconds.ToString(CultureInfo.InvariantCulture),
-            "click Stopp", "wait 0.5", "screen", "quit" }).ToArray());
+            "click Stopp", "wait 1", "screen", "quit" }).ToArray());
 
     static int Number(HostRun r, string pattern) => int.Parse(Regex.Match(r.Output, pattern).Groups[1].Value);
 
