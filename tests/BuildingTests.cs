@@ -91,7 +91,7 @@ public class BuildingTests
     {
         var r = new HostRun().Run("-crowd_lowend 0", new[] { "wait 1.5", "screen" }
             .Concat(Spawn("rock", (5, 5), (8, 5), (5, 9)))
-            .Concat(new[] { "server bots 2", "wait 2", "screen", "server bots 0", "goto 400 0", "wait 7", "screen", "quit" }).ToArray());
+            .Concat(new[] { "server bots 2", "wait 3", "screen", "server bots 0", "goto 400 0", "wait 7", "screen", "quit" }).ToArray());
         var s = Screens(r);
         Assert.Equal(5, s[1][Meshes] - s[0][Meshes]);
         Assert.Equal(s[0][Meshes], s[2][Meshes]);

@@ -46,9 +46,9 @@ public class EventTests
     [Fact]
     public void J15_EventChannelShowsAnnouncementsPinsAndWelcome()
     {
-        var r = new HostRun().Run("-crowd_lowend 0 -server \"admin=1,motd=Hello\"", "wait 3", "type announce Hello", "wait 0.5", "screen", "sounds",
+        var r = new HostRun().Run("-crowd_lowend 0 -server \"admin=1,motd=Hello\"", "wait 3", "type announce Hello", "wait 0.5", "screen", "audio",
             "type pin Camp", "wait 0.5", "type unpin all", "server set motd Hello", "type ev", "wait 0.5", "quit");
-        r.Contains("Durchsage: ANNOUNCEMENT | Hello", "[screen] label (x:0, y:115, w:1280, h:60) ANNOUNCEMENT", "[host] sounds: renlevel_chime",
+        r.Contains("Durchsage: ANNOUNCEMENT | Hello", "[screen] label (x:0, y:115, w:1280, h:60) ANNOUNCEMENT", "[audio] one-shot renlevel_chime",
             "Durchsage: NEW MARKER ON THE MAP | Camp", "Event-Markierungen: 1", "Event-Markierungen: 0", "Event: event: 0 marker(s)");
         Assert.Single(r.Lines("Durchsage: WELCOME TO RENLEVEL | Hello"));
     }

@@ -1,6 +1,6 @@
 // The host's lines for the event and boss jobs: a creature of this client appears ("mob PREFAB X Z"), the
 // local player strikes the nearest creature ("strike DAMAGE"), the client leaves the server
-// ("disconnect"), and the sounds played so far ("sounds").
+// ("disconnect").
 using System.Linq;
 using UnityEngine;
 
@@ -38,10 +38,6 @@ public static partial class Program
             case "disconnect":
                 ZNet.instance.Disconnect(ZNet.instance.GetServerPeer());
                 System.Console.Out.WriteLine("[host] disconnected from the server");
-                break;
-            case "sounds":
-                lock (AudioSource.OneShots)
-                    System.Console.Out.WriteLine("[host] sounds: " + string.Join(", ", AudioSource.OneShots.Select(s => s.clip + " " + s.volume.ToString("0.00"))));
                 break;
             default: return;
         }
