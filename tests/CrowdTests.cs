@@ -114,4 +114,14 @@ public class CrowdTests
         Assert.True(Math.Abs(Vec(b1, "zdo")[1] - (Ground(b1) - 2f)) < 0.3f, b1);
         Assert.Matches(@"ghost hit from Bot\d+: health 100 -> 100, dropped", r.Output);
     }
+
+    [Fact]
+    public void FarShoutsOverTheChatCapShowNoBubble()
+    {
+        // cap 12: new far shouts stop at 12 bubbles, near ones at 24; with the cap off all show
+        var r = new HostRun().Run(Lod + "-bots 60", "wait 3", "server shout 60", "wait 0.5", "screen", "quit");
+        Assert.InRange(r.Lines("[screen] label").Count(l => l.Contains(" bubble ")), 12, 24);
+        var off = new HostRun().Run(Lod + "-bots 60 -crowd_chatcap 0", "wait 3", "server shout 60", "wait 0.5", "screen", "quit");
+        Assert.Equal(60, off.Lines("[screen] label").Count(l => l.Contains(" bubble ")));
+    }
 }

@@ -166,6 +166,7 @@ public class Humanoid : Character
     {
         if (IsDead()) return false;
         Attacks++;
+        GetComponent<ZSyncAnimation>()?.SetTrigger("attack");
         return true;
     }
 }
@@ -339,6 +340,9 @@ public class BaseAI : MonoBehaviour
         Updates++;
         if (m_sleeping || m_character == null) return;
         Target = FindEnemy();
+        // nothing seen: a player heard nearby, or for a hunter the closest player
+        if (Target == null) Target = Player.GetPlayerNoiseRange(transform.position, 20f);
+        if (Target == null && m_huntPlayer) Target = Player.GetClosestPlayer(transform.position, m_viewRange * 2f);
     }
 }
 public class MonsterAI : BaseAI { }

@@ -395,6 +395,7 @@ public class ZRpc
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) => Reg(name, f, typeof(T), typeof(U));
     public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f) => Reg(name, f, typeof(T), typeof(U), typeof(V));
     public void Register<T, U, V, W>(string name, Action<ZRpc, T, U, V, W> f) => Reg(name, f, typeof(T), typeof(U), typeof(V), typeof(W));
+    public void Register<T, U, V, W, X>(string name, Action<ZRpc, T, U, V, W, X> f) => Reg(name, f, typeof(T), typeof(U), typeof(V), typeof(W), typeof(X));
     public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
     public void Invoke(string method, params object[] args)
     {

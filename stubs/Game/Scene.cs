@@ -35,6 +35,7 @@ public class ZNet : MonoBehaviour
         peer.m_rpc.Register<ZPackage>("ZDOData", (rpc, pkg) => ZDOMan.instance.RPC_ZDOData(rpc, pkg));
         peer.m_rpc.Register<ZPackage>("DestroyZDO", (rpc, pkg) => ZDOMan.instance.RPC_DestroyZDO(rpc, pkg));
         peer.m_rpc.Register<ZPackage>("PlayerList", RPC_PlayerList);
+        peer.m_rpc.Register<long, Vector3, int, string, string>("ChatMessage", (rpc, sender, pos, type, name, text) => Chat.instance?.OnNewChatMessage(sender, pos, (Talker.Type)type, name, text));
         peer.m_rpc.Invoke("PeerInfo", ZDOMan.GetSessionID(), playerName);
     }
     void RPC_PlayerList(ZRpc rpc, ZPackage pkg)

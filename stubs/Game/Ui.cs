@@ -96,6 +96,17 @@ public class Chat : Terminal
         if (w == null) { w = new WorldTextInstance { m_talkerID = senderID }; m_worldTexts.Add(w); }
         w.m_go = go; w.m_position = position; w.m_type = type; w.m_name = user; w.m_text = text; w.m_timer = 0;
     }
+    /// <summary>A chat message from another player: a line in the chat and, for a shout, a bubble over the talker.</summary>
+    public void OnNewChatMessage(long senderID, Vector3 position, Talker.Type type, string user, string text)
+    {
+        AddString(user + ": " + text);
+        if (type == Talker.Type.Shout || type == Talker.Type.Ping) AddInworldText(null, senderID, position, type, user, text);
+    }
+    /// <summary>The bubbles over the talkers.</summary>
+    private void OnGUI()
+    {
+        foreach (var w in m_worldTexts) GUI.Label(new Rect(0, 0, 200, 20), "bubble " + w.m_name + ": " + w.m_text);
+    }
     private void Update()
     {
         foreach (var w in m_worldTexts) w.m_timer += Time.deltaTime;

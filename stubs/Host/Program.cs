@@ -71,8 +71,8 @@ public static partial class Program
         while (!Engine.QuitRequested)
         {
             double start = clock.Elapsed.TotalSeconds;
-            // the user's hands start with the player (or after 5 s without one)
-            if (Player.m_localPlayer != null || Time.realtimeSinceStartup > 5f) Input(s_lines);
+            // the user's hands start with the player (or after 30 s without one)
+            if (Player.m_localPlayer != null || Time.realtimeSinceStartup > 30f) Input(s_lines);
             if (Engine.QuitRequested) break;
             Engine.RunFrame();
             s_server.Update();

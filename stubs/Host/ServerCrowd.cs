@@ -3,6 +3,7 @@
 // (bot N rides an animal of its own) and "server carry N" (bot N stands on a carrier that goes with it;
 // the crowd packets then carry the rider's relative part).
 using System;
+using System.Linq;
 using UnityEngine;
 
 public partial class Server
@@ -42,6 +43,10 @@ public partial class Server
                 b.Y = 3.44f; Move(b, 0f);
                 SendZDO(b.Id, "Player", b.Id.UserID, b.Pos, s_attachLox, 1);
                 SendZDO(new ZDOID(b.Id.UserID, 2), "Lox", b.Id.UserID, b.Pos - Vector3.up * b.Y, 0, 0);
+                return true;
+            case "shout": // the first N bots shout
+                foreach (var s in Bots.Take(int.Parse(w[1])))
+                    m_rpc.Invoke("ChatMessage", s.Id.UserID, s.Pos + Vector3.up * 1.8f, (int)Talker.Type.Shout, s.Name, "hey!");
                 return true;
             case "carry" when b != null: // a carrier (id 3) under the bot, moved with it
                 b.Parent = new ZDOID(b.Id.UserID, 3); b.RelPos = s_carrierRel;
