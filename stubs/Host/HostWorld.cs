@@ -106,7 +106,10 @@ public static class BotController
             {
                 case "day": EnvMan.instance.TotalSeconds = (EnvMan.instance.GetDay() + 1) * (double)EnvMan.instance.m_dayLengthSec + EnvMan.instance.m_dayLengthSec * 0.45; break;
                 case "bots": server.SetBots(int.Parse(w[1]), 150f); break;
-                case "formation": break;
+                case "formation": // NAME [yaw]; without a yaw the player's view direction
+                    server.Formation = w[1];
+                    server.FormYaw = w.Length > 2 ? Server.F(w[2]) : Player.m_localPlayer != null ? Player.m_localPlayer.transform.eulerAngles.y : 0f;
+                    break;
             }
         }
     }

@@ -129,13 +129,27 @@ public partial class Server
         }
         m_rpc.Invoke("ZDOData", pkg);
     }
+    /// <summary>The bot controller's formation: "ring" (circles around the player, the default), "front" (a
+    /// block 8 wide standing 10 m ahead in the direction FormYaw) or "march" (that block walking in from 60 m).</summary>
+    public string Formation = "ring";
+    public float FormYaw;
     void Move(Bot b, float dt)
     {
-        b.Angle += b.Speed / Math.Max(3f, b.Radius) * dt;
-        Vector3 c = new Vector3(ClientPos.x, 0, ClientPos.z);
-        var p = c + new Vector3(Mathf.Cos(b.Angle), 0, Mathf.Sin(b.Angle)) * b.Radius;
+        Vector3 c = new Vector3(ClientPos.x, 0, ClientPos.z), p;
+        if (Formation == "front" || Formation == "march")
+        {
+            int i = Bots.IndexOf(b);
+            float ahead = Formation == "march" ? 60f - Time.time * 1.5f % 50f : 10f;
+            p = c + Quaternion.Euler(0, FormYaw, 0) * new Vector3((i % 8 - 3.5f) * 2f, 0, ahead + i / 8 * 2f);
+            b.Yaw = (FormYaw + 180f) % 360f;
+        }
+        else
+        {
+            b.Angle += b.Speed / Math.Max(3f, b.Radius) * dt;
+            p = c + new Vector3(Mathf.Cos(b.Angle), 0, Mathf.Sin(b.Angle)) * b.Radius;
+            b.Yaw = (Mathf.Atan2(-Mathf.Sin(b.Angle), Mathf.Cos(b.Angle)) * Mathf.Rad2Deg + 360f) % 360f;
+        }
         p.y = WorldGenerator.instance.GetHeight(p.x, p.z) + b.Y;
-        b.Yaw = (Mathf.Atan2(-Mathf.Sin(b.Angle), Mathf.Cos(b.Angle)) * Mathf.Rad2Deg + 360f) % 360f;
         b.Pos = p;
         if (!b.Parent.IsNone()) SendCarrier(b);
     }
@@ -185,11 +199,13 @@ public partial class Server
             short y = (short)Mathf.Clamp(Mathf.RoundToInt(p.y * 50f), short.MinValue, short.MaxValue);
             rec.Add((byte)y); rec.Add((byte)(y >> 8));
             rec.Add((byte)(b.Yaw / 360f * 256f));
-            rec.Add((byte)(sbyte)Mathf.Clamp(b.Speed * 10f, -127, 127)); rec.Add(0);
+            // walking speed and velocity: standing in the front block, walking in on the march, else circling
+            float speed = Formation == "front" ? 0f : Formation == "march" ? 1.5f : b.Speed;
+            Vector3 v = Formation == "front" || Formation == "march" ? Quaternion.Euler(0, b.Yaw, 0) * Vector3.forward * speed : new Vector3(-Mathf.Sin(b.Angle), 0, Mathf.Cos(b.Angle)) * speed;
+            rec.Add((byte)(sbyte)Mathf.Clamp(speed * 10f, -127, 127)); rec.Add(0);
             rec.Add(1); // on ground
             rec.Add((byte)Mathf.Clamp(b.Hp * 255f, 0, 255));
             rec.Add((byte)b.Trig); rec.Add(b.TrigSeq);
-            Vector3 v = new Vector3(-Mathf.Sin(b.Angle), 0, Mathf.Cos(b.Angle)) * b.Speed;
             rec.Add((byte)(sbyte)Mathf.Clamp(v.x * 10f, -127, 127)); rec.Add((byte)(sbyte)Mathf.Clamp(v.z * 10f, -127, 127));
         }
         pkg.Write(rec.ToArray());
