@@ -75,12 +75,13 @@ public partial class Server
         }
     }
     /// <summary>An object owned by another user, sent to the client as a new ZDO.</summary>
-    public void Spawn(string prefab, Vector3 pos)
+    public void Spawn(string prefab, Vector3 pos) => SpawnAs(prefab, pos, new ZDOID(ServerUid, m_nextId++));
+    /// <summary>The object as a new ZDO whose user is its owner and creator.</summary>
+    void SpawnAs(string prefab, Vector3 pos, ZDOID id)
     {
-        var id = new ZDOID(ServerUid, m_nextId++);
         var pkg = new ZPackage(); pkg.Write(1);
-        pkg.Write(id); pkg.Write(prefab.GetStableHashCode()); pkg.Write(ServerUid); pkg.Write(pos); pkg.Write(Quaternion.identity); pkg.Write(false);
-        pkg.Write(1); pkg.Write(ZDOVars.s_creator); pkg.Write((byte)2); pkg.Write(ServerUid);
+        pkg.Write(id); pkg.Write(prefab.GetStableHashCode()); pkg.Write(id.UserID); pkg.Write(pos); pkg.Write(Quaternion.identity); pkg.Write(false);
+        pkg.Write(1); pkg.Write(ZDOVars.s_creator); pkg.Write((byte)2); pkg.Write(id.UserID);
         m_rpc.Invoke("ZDOData", pkg);
     }
 }
