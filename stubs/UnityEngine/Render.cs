@@ -422,7 +422,7 @@ namespace UnityEngine
     /// <summary>Counts of what the frame would have drawn (no renderer here).</summary>
     public static class Graphics
     {
-        public static int MeshDraws, Instances, LastMeshDraws, LastInstances, LastRenderers, LastShadowCasters, LastBatched, StaticBatches, LastCanvases;
+        public static int MeshDraws, Instances, LastMeshDraws, LastInstances, StaticBatches;
         public static long TotalInstanced;
         public static void DrawMesh(Mesh mesh, Matrix4x4 m, Material mat, int layer) { MeshDraws++; Instances++; }
         public static void DrawMesh(Mesh mesh, Matrix4x4 m, Material mat, int layer, Camera cam, int sub, MaterialPropertyBlock b, ShadowCastingMode sc, bool rs) { MeshDraws++; Instances++; }
@@ -432,9 +432,15 @@ namespace UnityEngine
         public static void DrawMeshInstanced(Mesh mesh, int sub, Material mat, Matrix4x4[] m, int count) { MeshDraws++; Instances += count; TotalInstanced += count; }
         public static void DrawMeshInstanced(Mesh mesh, int sub, Material mat, List<Matrix4x4> m, MaterialPropertyBlock b, ShadowCastingMode sc, bool rs, int layer) { MeshDraws++; Instances += m.Count; TotalInstanced += m.Count; }
         public static void DrawMesh(Mesh mesh, Matrix4x4 m, Material mat, int layer, Camera cam, int sub, MaterialPropertyBlock b, bool castShadows, bool rs) { MeshDraws++; Instances++; }
-        /// <summary>End of frame: counts the renderers that would be drawn (static batches as one draw each), the shadow casters among all
-        /// of them (batched ones too) and the canvases drawn.</summary>
+        /// <summary>End of frame: keeps the frame's mesh draw counts.</summary>
         internal static void EndFrame()
+        {
+            LastMeshDraws = MeshDraws; LastInstances = Instances; MeshDraws = 0; Instances = 0;
+        }
+        /// <summary>A one-line summary of the drawing: the renderers the scene draws (static batches as one draw each),
+        /// the shadow casters among all of them (batched ones too), the canvases, the last frame's mesh draws, and
+        /// the meshes alive.</summary>
+        public static string Summary()
         {
             int renderers = 0, casters = 0, batched = 0;
             foreach (var r in Object.FindObjectsOfType<Renderer>())
@@ -444,11 +450,8 @@ namespace UnityEngine
                 if (r.isPartOfStaticBatch) { batched++; continue; }
                 renderers++;
             }
-            LastRenderers = renderers; LastShadowCasters = casters; LastBatched = batched; LastCanvases = Object.FindObjectsOfType<Canvas>().Length;
-            LastMeshDraws = MeshDraws; LastInstances = Instances; MeshDraws = 0; Instances = 0;
+            return $"draw: renderers {renderers} (shadow casters {casters}, static batched {batched} in {StaticBatches} batches), mesh draws {LastMeshDraws}, instances {LastInstances}, canvases {Object.FindObjectsOfType<Canvas>().Length}, meshes {Mesh.Live}";
         }
-        /// <summary>A one-line summary of the last frame's drawing, and the meshes alive.</summary>
-        public static string Summary() => $"draw: renderers {LastRenderers} (shadow casters {LastShadowCasters}, static batched {LastBatched} in {StaticBatches} batches), mesh draws {LastMeshDraws}, instances {LastInstances}, canvases {LastCanvases}, meshes {Mesh.Live}";
     }
 }
 
