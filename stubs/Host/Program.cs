@@ -42,12 +42,12 @@ public static partial class Program
         // the server stand-in and its settings
         var (client, server) = ZSteamSocket.Pair();
         s_server = new Server(server);
+        void Set(string kv) { if (kv.Contains('=')) s_server.Settings[kv.Substring(0, kv.IndexOf('=')).Trim()] = kv.Substring(kv.IndexOf('=') + 1).Trim(); }
         string file = Arg(args, "-server_settings", "");
         if (file != "")
             foreach (var l in File.ReadAllLines(file))
-                if (l.Contains('=') && !l.TrimStart().StartsWith("#")) s_server.Settings[l.Substring(0, l.IndexOf('=')).Trim()] = l.Substring(l.IndexOf('=') + 1).Trim();
-        foreach (var kv in Arg(args, "-server", "").Split(',', StringSplitOptions.RemoveEmptyEntries))
-            if (kv.Contains('=')) s_server.Settings[kv.Substring(0, kv.IndexOf('=')).Trim()] = kv.Substring(kv.IndexOf('=') + 1).Trim();
+                if (!l.TrimStart().StartsWith("#")) Set(l);
+        foreach (var kv in Arg(args, "-server", "").Split(',', StringSplitOptions.RemoveEmptyEntries)) Set(kv);
         string mic = Arg(args, "-mic", "");
         if (mic != "") Microphone.Source = Wav(mic);
         ZNet.instance.Connect(client, profile.GetName());
