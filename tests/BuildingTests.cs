@@ -91,7 +91,10 @@ public class BuildingTests
     {
         var r = new HostRun().Run("-crowd_lowend 0", new[] { "wait 1.5", "screen" }
             .Concat(Spawn("rock", (5, 5), (8, 5), (5, 9)))
-            .Concat(new[] { "server bots 2", "wait 3", "screen", "server bots 0", "goto 400 0", "wait 7", "screen", "quit" }).ToArray());
+            // A trail made off before its first Start (a tier pass in the bot's first frame) starts
+            // when the bot comes near from mid range after the 2 s hold, so both bots come in from 40 m.
+            .Concat(new[] { "server bots 2", "server bot 1 40", "server bot 2 40", "wait 3", "server bot 1 8", "server bot 2 8", "wait 1",
+                "screen", "server bots 0", "goto 400 0", "wait 7", "screen", "quit" }).ToArray());
         var s = Screens(r);
         Assert.Equal(5, s[1][Meshes] - s[0][Meshes]);
         Assert.Equal(s[0][Meshes], s[2][Meshes]);

@@ -43,8 +43,9 @@ public static partial class Program
                     System.Console.Out.WriteLine("[host] hit: health " + before.ToString("0") + " -> " + me.GetHealth().ToString("0"));
                     return true;
                 }
-            case "goto":
+            case "goto": // the ZDO moves with the transform, as a teleport does
                 me.transform.position = Ground(w[1], w[2]);
+                me.GetComponent<ZNetView>().GetZDO()?.SetPosition(me.transform.position);
                 return true;
             default:
                 bool handled = false;
