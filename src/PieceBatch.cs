@@ -1,8 +1,9 @@
 /*
  * Bakes building pieces that stand near each other into static batches. A postfix on WearNTear.Awake
- * collects each new piece into its 16 m cell; a postfix on WearNTearUpdater.UpdateWearNTear, which runs
- * every frame, bakes a cell once no piece has joined it for two seconds: the mesh renderers of its
- * pieces go through the engine's static batching, so the cell is drawn in far fewer calls.
+ * collects each new piece into its 16 m cell, except pieces with a Rigidbody on or above them (ships,
+ * carts), which move; a postfix on WearNTearUpdater.UpdateWearNTear, which runs every frame, bakes a
+ * cell once no piece has joined it for two seconds: the mesh renderers of its pieces go through the
+ * engine's static batching, so the cell is drawn in far fewer calls.
  */
 using System.Collections.Generic;
 using HarmonyLib;
@@ -46,6 +47,8 @@ public static class PieceBatch
 
     private static void AwakePost(WearNTear __instance)
     {
+        // A batched renderer must not move.
+        if (__instance.GetComponentInParent<Rigidbody>() != null) return;
         Vector3 p = __instance.transform.position;
         long key = ((long)Mathf.FloorToInt(p.x / CellSize) << 32) ^ (uint)Mathf.FloorToInt(p.z / CellSize);
         if (!s_pending.TryGetValue(key, out Cell c)) { c = new Cell(); s_pending[key] = c; }

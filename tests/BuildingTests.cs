@@ -57,6 +57,14 @@ public class BuildingTests
     }
 
     [Fact]
+    public void J8_ShipsStayOutOfTheBatches()
+    {
+        var r = new HostRun().Run("-crowd_lowend 0", "wait 1", "build wood_floor 2 2", "build wood_floor 4 2", "build Karve 6 4", "wait 3", "screen", "quit");
+        r.Contains("Gebaeude backen: 2 Teile (2 Renderer) zu einem Stapel gebacken");
+        Assert.Equal(2, Screens(r)[0][Batched]);
+    }
+
+    [Fact]
     public void J9_FarRagdollsAndThoseBeyondTenAreParked()
     {
         var r = new HostRun().Run("-crowd_lowend 0", new[] { "wait 1.5", "screen" }

@@ -39,6 +39,7 @@ public static partial class GameWorld
             var s = Prefab(name);
             s.AddComponent<Ship>();
             s.AddComponent<Rigidbody>().mass = name == "Raft" ? 300f : 1000f;
+            Visual(Child(s, "hull"), "wood");
             var w = s.AddComponent<WearNTear>();
             w.m_health = 1000f; w.m_needsSupport = false;
         }
