@@ -7,10 +7,15 @@
  * example lift the forced weather). While the panel shows (Open) or a test runs (Auto),
  * CrowdPlayPatches keeps the cursor free and refuses player input. The panel hides while the
  * director has the HUD off. Every Update also runs CrowdBase.Tick, which logs the base figures.
+ * Every 5 s of real time the panel also reads the reports that nothing else shows (network and its
+ * lag test, prediction error, ground height error, trail and rock meshes, and the script timing of
+ * -crowd_probe_methods), draws them under the test lines and logs them.
  */
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Text;
 using UnityEngine;
 
 namespace MelteVan;
@@ -40,6 +45,9 @@ public class CrowdPlay : MonoBehaviour
     private static bool s_failed;
     private static float s_nextLines;
     private static readonly List<string> s_lines = new List<string>();
+    private static float s_nextReports = 5f;
+    private static int s_reportFrames;
+    private static readonly List<string> s_reports = new List<string>();
     private GUIStyle m_style;
 
     private static readonly string[] s_tests =
@@ -55,6 +63,12 @@ public class CrowdPlay : MonoBehaviour
         {
             s_nextLines = Time.unscaledTime + 0.5f;
             try { Lines(); } catch (Exception e) { s_lines.Clear(); s_lines.Add("Fehler: " + e.Message); }
+        }
+        s_reportFrames++;
+        if (Time.unscaledTime >= s_nextReports)
+        {
+            s_nextReports = Time.unscaledTime + 5f;
+            try { Reports(); } catch (Exception e) { CrowdPlugin.Log.LogWarning("Spieltest: Berichte: " + e.Message); }
         }
     }
 
@@ -73,13 +87,21 @@ public class CrowdPlay : MonoBehaviour
             return;
         }
         float x = 10f, y = 10f, w = 460f, lh = 20f;
-        float h = 30f + lh * (s_lines.Count + 1) + 30f * ((s_tests.Length + 2) / 3 + 1);
+        float rh = 0f;
+        foreach (string l in s_reports) rh += m_style.CalcHeight(new GUIContent(l), w - 16);
+        float h = 30f + lh * (s_lines.Count + 1) + rh + 30f * ((s_tests.Length + 2) / 3 + 1);
         GUI.Box(new Rect(x, y, w, h), "SPIELTEST  (" + PanelKey + " schliessen)");
         float ty = y + 26f;
         foreach (string l in s_lines)
         {
             GUI.Label(new Rect(x + 8, ty, w - 16, lh), l, m_style);
             ty += lh;
+        }
+        foreach (string l in s_reports)
+        {
+            float lr = m_style.CalcHeight(new GUIContent(l), w - 16);
+            GUI.Label(new Rect(x + 8, ty, w - 16, lr), l, m_style);
+            ty += lr;
         }
         ty += 6f;
         float bw = (w - 32f) / 3f;
@@ -121,15 +143,42 @@ public class CrowdPlay : MonoBehaviour
     }
 
     /// <summary>
+    /// Reads each report, which clears what it reports, so every line covers the time since the
+    /// last read; the script timing gives the costliest methods in ms per frame and starts a new
+    /// window.
+    /// </summary>
+    private static void Reports()
+    {
+        s_reports.Clear();
+        s_reports.Add(CrowdNetClient.NetText() + NetLag.Text());
+        s_reports.Add(CrowdNetClient.CorrText());
+        s_reports.Add(CrowdGround.ErrText());
+        s_reports.Add(TrailMeshFix.Status());
+        if (ScriptProbe.Patched > 0)
+        {
+            List<KeyValuePair<string, double>> top = new List<KeyValuePair<string, double>>();
+            ScriptProbe.AddTo(top, s_reportFrames);
+            top.Sort((a, b) => b.Value.CompareTo(a.Value));
+            StringBuilder sb = new StringBuilder("Skript-Messung (ms je Bild):");
+            for (int i = 0; i < top.Count && i < 5; i++)
+                sb.Append(' ').Append(top[i].Key).Append('=').Append(top[i].Value.ToString("0.00", CultureInfo.InvariantCulture));
+            s_reports.Add(sb.ToString());
+            ScriptProbe.Reset();
+        }
+        s_reportFrames = 0;
+        foreach (string l in s_reports) CrowdPlugin.Log.LogInfo("Spieltest: " + l);
+    }
+
+    /// <summary>
     /// Starts one test by its button text around the local player. Without a player nothing
-    /// starts.
+    /// starts; a refusal leaves a running test's name and status alone.
     /// </summary>
     private void StartTest(string name)
     {
         Player me = Player.m_localPlayer;
         if (me == null)
         {
-            s_running = name; s_status = "kein Spieler";
+            if (!Auto) { s_running = name; s_status = "kein Spieler"; }
             CrowdPlugin.Log.LogWarning("Spieltest: " + name + ": kein Spieler");
             return;
         }
@@ -150,7 +199,7 @@ public class CrowdPlay : MonoBehaviour
             case "Seeschlacht":
                 if (!CrowdScenes.FindWater(c, 60f, out Vector3 water))
                 {
-                    s_running = name; s_status = "kein Wasser in der Naehe";
+                    if (!Auto) { s_running = name; s_status = "kein Wasser in der Naehe"; }
                     CrowdPlugin.Log.LogWarning("Spieltest: Seeschlacht: kein Wasser in der Naehe");
                     return;
                 }

@@ -98,11 +98,27 @@ public class PlayTests
     }
 
     [Fact]
-    public void NavalBattleNeedsWaterNearby()
+    public void NavalBattleNeedsWaterNearbyAndItsRefusalLeavesTheRunningTest()
     {
-        var r = Click("Seeschlacht", 1, "goto -2500 0");
-        r.Contains("Spieltest: Seeschlacht: kein Wasser in der Naehe", "Zuletzt: Seeschlacht - kein Wasser in der Naehe");
-        Assert.False(r.Has("Seeschlacht startet"), r.Output);
+        var r = new HostRun().Run(Args, "goto -2500 0", "wait 2", "key F7", "click Seeschlacht", "wait 1", "screen",
+            "click Feuer", "wait 1", "click Seeschlacht", "wait 1", "screen", "click Stopp", "wait 1", "quit");
+        r.Contains("Spieltest: Seeschlacht: kein Wasser in der Naehe", "Zuletzt: Seeschlacht - kein Wasser in der Naehe",
+            "Laeuft: Feuer - laeuft", "Spieltest: Feuer gestoppt");
+        Assert.False(r.Has("Seeschlacht startet") || r.Has("Seeschlacht gestoppt"), r.Output);
+    }
+
+    [Fact]
+    public void PanelShowsTheNetworkGroundMeshAndScriptReports()
+    {
+        var r = new HostRun().Run(Args + " -bots 6 -crowd_probe_methods all -crowd_netlag \"100 20 0 0\"", "wait 6", "key F7", "wait 0.3", "screen", "quit");
+        var panel = string.Join("\n", r.Lines("[screen] label"));
+        Assert.Matches(@"Netz \(Takt [0-9.]+\): nah n=[1-9].*Netz-Test: 0 Haenger, [1-9]\d* Pakete verzoegert", panel);
+        Assert.Matches(@"Vorhersage daneben: nah Ø [0-9.]+ m \(\d+/[1-9]", panel);
+        Assert.Matches(@"Netz-Hoehe minus Boden: Ø -?[0-9.]+ m, .*\([1-9]\d*\)", panel);
+        Assert.Matches(@"Spur-/Fels-Meshes verfolgt [1-9]", panel);
+        Assert.Matches(@"Skript-Messung \(ms je Bild\): mb\.\w+\.\w+=[0-9.]+", panel);
+        r.Contains("Spieltest: Netz (Takt", "Spieltest: Vorhersage daneben", "Spieltest: Netz-Hoehe minus Boden", "Spieltest: Spur-/Fels-Meshes",
+            "Spieltest: Skript-Messung (ms je Bild): mb.");
     }
 
     [Fact]
