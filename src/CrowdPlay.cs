@@ -176,12 +176,7 @@ public class CrowdPlay : MonoBehaviour
     private void StartTest(string name)
     {
         Player me = Player.m_localPlayer;
-        if (me == null)
-        {
-            if (!Auto) { s_running = name; s_status = "kein Spieler"; }
-            CrowdPlugin.Log.LogWarning("Spieltest: " + name + ": kein Spieler");
-            return;
-        }
+        if (me == null) { Refuse(name, "kein Spieler"); return; }
         Vector3 c = me.transform.position;
         Action<string> st = t => s_status = t;
         IEnumerator[] stages;
@@ -199,8 +194,7 @@ public class CrowdPlay : MonoBehaviour
             case "Seeschlacht":
                 if (!CrowdScenes.FindWater(c, 60f, out Vector3 water))
                 {
-                    if (!Auto) { s_running = name; s_status = "kein Wasser in der Naehe"; }
-                    CrowdPlugin.Log.LogWarning("Spieltest: Seeschlacht: kein Wasser in der Naehe");
+                    Refuse(name, "kein Wasser in der Naehe");
                     return;
                 }
                 CrowdPlugin.Log.LogInfo("Spieltest: Seeschlacht bei " + water.ToString("F0") + ", "
@@ -217,6 +211,13 @@ public class CrowdPlay : MonoBehaviour
         int gen = ++TestGen;
         s_hits0 = HitsOnMe;
         StartCoroutine(RunTest(name, gen, stages));
+    }
+
+    /// <summary>Logs why a test does not start; the panel shows it only when no test runs.</summary>
+    private static void Refuse(string name, string why)
+    {
+        if (!Auto) { s_running = name; s_status = why; }
+        CrowdPlugin.Log.LogWarning("Spieltest: " + name + ": " + why);
     }
 
     /// <summary>Ends the running test: its loops see the new TestGen, and input is given back.</summary>
