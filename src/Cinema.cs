@@ -147,7 +147,8 @@ namespace MelteVan
         /// <summary>
         /// Active is cleared first. A body more than 300 m from home (90000 = 300²) is teleported;
         /// a closer one is moved directly. Flying is toggled only if it differs from the saved
-        /// state. Both fade values return to 0 so no black screen is left.
+        /// state. Both fade values return to 0 and a pending jump is dropped, so no black screen is
+        /// left and the next start can jump again.
         /// </summary>
         private static void Off()
         {
@@ -168,6 +169,7 @@ namespace MelteVan
             CrowdDirector.Clean = s_hadClean;
             s_fade = 0f;
             s_fadeTarget = 0f;
+            s_jumpPending = false;
             EventNet.Send("RustyCinema", false);
             CrowdPlugin.Log.LogInfo("Kinomodus aus");
         }
@@ -191,7 +193,8 @@ namespace MelteVan
 
         /// <summary>
         /// Picks the first listed player whose name contains the text, ignoring case. Turning
-        /// cinema on sets mode 1 first, then mode 2 and a jump to that player follow.
+        /// cinema on sets mode 1 first, then mode 2 and a jump to that player follow; when cinema
+        /// stays off (no admin, no camera), nothing more changes.
         /// </summary>
         public static void FollowName(string name)
         {
@@ -200,7 +203,8 @@ namespace MelteVan
                 if (p.Name != null && p.Name.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     s_target = p.Uid; s_targetName = p.Name;
-                    if (!Active) Toggle(); SetMode(2); Jump(p.Pos);
+                    if (!Active) Toggle();
+                    if (Active) { SetMode(2); Jump(p.Pos); }
                     return;
                 }
             }
@@ -326,7 +330,7 @@ namespace MelteVan
             // The toggle key is ignored while chat, the console, a text input or a menu is open.
             if (Input.GetKeyDown(CrowdPlugin.CfgCinemaKey.Value) && !TypingNow()) Toggle();
             if (!Active) return;
-            if (Player.m_localPlayer == null || GameCamera.instance == null) { Active = false; return; }
+            if (Player.m_localPlayer == null || GameCamera.instance == null) { Off(); return; }
             if (!TypingNow())
             {
                 if (Input.GetKeyDown(KeyCode.Alpha1)) SetMode(1);
@@ -398,10 +402,10 @@ namespace MelteVan
 
         /// <summary>
         /// A new shot is picked only after 22 s, with no jump pending and the screen clear. With no
-        /// hotspots it jumps to a random player. Even rounds use the spot with more than 4 hits;
-        /// other rounds cycle through the first four spots. Example: round 3 with 6 spots gives 3/2
-        /// % 4 = 1. If no spot passes 4 hits, every round cycles: rounds 0, 1, 2 give spots 0, 0,
-        /// 1.
+        /// hotspots it jumps to a random other player. Even rounds use the spot with more than 4
+        /// hits; other rounds cycle through the first four spots. Example: round 3 with 6 spots
+        /// gives 3/2 % 4 = 1. If no spot passes 4 hits, every round cycles: rounds 0, 1, 2 give
+        /// spots 0, 0, 1.
         /// </summary>
         private static void AutoDirector()
         {
@@ -410,9 +414,11 @@ namespace MelteVan
             s_nextShot = now + 22f;
             if (Spots.Count == 0)
             {
-                if (Players.Count > 0)
+                // The local session is left out: its body is parked above the camera.
+                List<PInfo> others = Players.FindAll(x => x.Uid != ZDOMan.GetSessionID());
+                if (others.Count > 0)
                 {
-                    PInfo pick = Players[s_rnd.Next(Players.Count)];
+                    PInfo pick = others[s_rnd.Next(others.Count)];
                     s_target = pick.Uid; s_targetName = pick.Name;
                     Jump(pick.Pos);
                 }

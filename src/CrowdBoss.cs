@@ -70,6 +70,9 @@ namespace MelteVan
                 foreach (var dr in cdrop.m_drops)
                     if (dr != null && dr.m_prefab != null && dr.m_onePerPlayer) onePer.Add(dr.m_prefab.name);
             BaseAI ai = go.GetComponent<BaseAI>();
+            // The generation number is captured before the first wait; if another test raises
+            // CrowdPlay.TestGen, the strike loop below ends at its next check.
+            int gen = CrowdPlay.TestGen;   // alte Tests (ihre Coroutinen) zaehlen nicht weiter
             yield return new WaitForSeconds(1f);
             // The AI is switched off only after one second of scaled game time, once the boss has
             // stood for that second.
@@ -82,10 +85,6 @@ namespace MelteVan
                 + " | Spieler in 100 m: " + BossScale.NearPlayers(pos, 100f)
                 + ", Player-Objekte in 100 m: " + Player.GetPlayersInRangeXZ(pos, 100f)
                 + ", online: " + (ZNet.instance != null ? ZNet.instance.GetNrOfPlayers() : 0));
-
-            // The generation number is captured once; if another test raises CrowdPlay.TestGen,
-            // this loop ends at its next check.
-            int gen = CrowdPlay.TestGen;   // alte Tests (ihre Coroutinen) zaehlen nicht weiter
 
             int hits = 0;
             // The time limit uses unscaled time, while each 0.1 s pause uses scaled time, so a

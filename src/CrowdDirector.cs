@@ -86,6 +86,15 @@ namespace MelteVan
         /// main thread and lowered from the readback callback and pool threads, hence Interlocked.
         /// </summary>
         int m_capPending;
+        /// <summary>
+        /// The running shot's render texture, freed when the shot ends or is stopped.
+        /// </summary>
+        RenderTexture m_rt;
+
+        void FreeRt()
+        {
+            if (m_rt != null) { m_rt.Release(); Destroy(m_rt); m_rt = null; }
+        }
 
         // Bau-Reste der Bots, die junk entfernt
         static readonly HashSet<int> s_junk = new HashSet<int>
@@ -155,9 +164,9 @@ namespace MelteVan
                             if (s.Length == 0 || s.StartsWith("#")) continue;
                             // "stop" acts while reading instead of being queued: it empties the
                             // queue, ends every coroutine of this component including a running
-                            // shot, and frees the camera. Lines after it in the same file are
-                            // still queued.
-                            if (s == "stop") { m_q.Clear(); StopAllCoroutines(); m_busy = false; CamActive = false; Log("gestoppt"); continue; }
+                            // shot, frees its render texture and the camera. Lines after it in the
+                            // same file are still queued.
+                            if (s == "stop") { m_q.Clear(); StopAllCoroutines(); FreeRt(); m_busy = false; CamActive = false; Log("gestoppt"); continue; }
                             m_q.Enqueue(s);
                         }
                     }
@@ -537,8 +546,11 @@ namespace MelteVan
         {
             var st = new Cap();
             st.owner = this;
-            string name = t[1]; bool cap = !name.StartsWith("-"); if (!cap) name = name.Substring(1);
-            float dur = F(t[2]); var fn = MakePath(t, 3);
+            // A missing or bad argument ends the shot here with Run's error line, so Run goes on
+            // and frees the queue.
+            string name; bool cap; float dur; Func<float, float, bool> fn;
+            try { name = t[1]; cap = !name.StartsWith("-"); if (!cap) name = name.Substring(1); dur = F(t[2]); fn = MakePath(t, 3); }
+            catch (Exception e) { Log("Fehler bei '" + string.Join(" ", t) + "': " + e.Message); yield break; }
             if (fn == null) { Log("unbekannte Fahrt " + t[3]); yield break; }
             // Priming at the midpoint gives a representative camera position; with dt 0 the follow
             // centre does not move.
@@ -573,7 +585,7 @@ namespace MelteVan
             // Output runs at a fixed 30 frames per second; next is the next output index not yet
             // assigned.
             int next = 0, n = 0, rate = 30, frames = 0;
-            var rt = cap ? new RenderTexture(st.w, st.h, 0, RenderTextureFormat.ARGB32) : null;
+            var rt = m_rt = cap ? new RenderTexture(st.w, st.h, 0, RenderTextureFormat.ARGB32) : null;
             float worst = 0f, lastRt = start;
             while (true)
             {
@@ -605,7 +617,7 @@ namespace MelteVan
                 }
             }
             while (m_capPending > 0) yield return null; // letzte Bilder abwarten
-            if (rt != null) rt.Release();
+            FreeRt();
             float dt = Time.realtimeSinceStartup - start;
             // next is the number of output frames, n the number of captures actually requested.
             string summary = string.Format(CultureInfo.InvariantCulture,

@@ -69,12 +69,12 @@ namespace MelteVan
             // Erst die Pflanzen: ein Rechteck wachsenden Getreides
             if (plants.Count > 0)
             {
-                // The grid is sized for 1.4 times the requested count to make up for cells lost to
-                // the clearing. For crops = 1000, side = ceil(sqrt(1400)) = 38, giving 1444 cells;
-                // roughly 410 of them fall inside the 12 m clearing, so the loop stops at 1000.
-                // For small counts the clearing can take most or all cells, leaving fewer plants
-                // than asked.
-                var side = Mathf.CeilToInt(Mathf.Sqrt(crops * 1.4f));
+                // The grid holds the requested count plus 440 cells for the 12 m clearing, which
+                // takes about 410 cells (pi * 12^2 / 1.05^2) and a few more on its rim. For crops =
+                // 1000, side = ceil(sqrt(1440)) = 38, giving 1444 cells; 421 of them fall inside
+                // the clearing, so the loop stops at 1000. Small counts get all their plants too:
+                // crops = 100 gives side 24 and 155 cells outside the clearing.
+                var side = Mathf.CeilToInt(Mathf.Sqrt(crops + 440f));
                 for (int ix = 0; ix < side && madeC < crops; ix++)
                 for (int iz = 0; iz < side && madeC < crops; iz++)
                 {
@@ -108,10 +108,10 @@ namespace MelteVan
             // Dann die Tiere: Herden von sechs, auf einer Spirale um den Hof
             if (beasts.Count > 0)
             {
-                // There is one herd per six animals, with at least one herd. Animals = 20 gives 3
-                // herds and so only 18 animals, while animals = 3 gives one herd that the inner
-                // condition cuts off at 3.
-                var herds = Mathf.Max(1, animals / 6);
+                // There is one herd per six animals, rounded up, with at least one herd. Animals =
+                // 20 gives 4 herds, the last cut off at 2 by the inner condition, and animals = 3
+                // gives one herd that is cut off at 3.
+                var herds = Mathf.Max(1, (animals + 5) / 6);
                 for (int h = 0; h < herds && madeA < animals; h++)
                 {
                     float ang = h * 2.3999631f;

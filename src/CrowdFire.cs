@@ -2,7 +2,8 @@
  * Drops embers from a networked ember prefab over a disc around a center for the first 40 seconds
  * of a timed run, with the weather forced clear. Every 10 seconds it logs how many embers fell,
  * how many fires burn and how many building pieces remain. The run ends when its time is up or
- * CrowdPlay.TestGen changes, and then it lifts the forced weather.
+ * CrowdPlay.TestGen changes, and then it lifts the forced weather, unless a newer fire run forced
+ * it again.
  */
 using System;
 using System.Collections;
@@ -22,6 +23,10 @@ namespace MelteVan
         /// next call.
         /// </summary>
         static GameObject s_cinder;
+        /// <summary>
+        /// Generation of the fire run that forced the weather last; only that run lifts it.
+        /// </summary>
+        static int s_clearGen;
 
         static GameObject FindCinder()
         {
@@ -62,6 +67,7 @@ namespace MelteVan
 
             // Capturing the generation lets a newly started test end this loop on its next frame.
             int gen = CrowdPlay.TestGen;
+            s_clearGen = gen;
             float t0 = Time.unscaledTime, acc = 0, nextInfo = t0 + 10f;
             var rng = new System.Random(77);
 
@@ -113,7 +119,7 @@ namespace MelteVan
             }
 
             CrowdPlugin.Log.LogInfo("Feuer Ende: " + Stats(startPieces));
-            try { EnvMan.instance.SetForceEnvironment(""); } catch { }
+            if (s_clearGen == gen) try { EnvMan.instance.SetForceEnvironment(""); } catch { }
         }
 
         public static string Stats(int startPieces)

@@ -2430,7 +2430,8 @@ namespace MelteVan
         /// <summary>
         /// Ghosts and toggled animators are cleared and impostors left. Then SetTier 0 runs under
         /// Off settings, which undoes every change. The settings come back, and tier -1 makes the
-        /// next pass apply them again.
+        /// next pass apply them again. A physics cap is lifted too; GuardPhysics sets it again
+        /// under load.
         /// </summary>
         public void RestoreAll()
         {
@@ -2444,6 +2445,7 @@ namespace MelteVan
                 if (st.P != null) SetTier(st, 0, Time.time);
             S = keep;
             foreach (PState st in m_states.Values) st.Tier = -1;
+            if (PhysicsCapped) { Time.maximumDeltaTime = s_origMaxDt; PhysicsCapped = false; }
         }
 
         /// <summary>

@@ -657,7 +657,7 @@ namespace MelteVan
                 float t = Time.time;
                 s_statesOld.Clear();
                 foreach (KeyValuePair<ZDOID, CState> kv in States)
-                    if (kv.Value.Gone && t - kv.Value.Time > 300) s_statesOld.Add(kv.Key);
+                    if (kv.Value.Gone && t - kv.Value.GoneAt > 300) s_statesOld.Add(kv.Key);
                 foreach (ZDOID id in s_statesOld) States.Remove(id);
                 StatesPruned += s_statesOld.Count;
                 s_statesOld.Clear();
@@ -777,6 +777,7 @@ namespace MelteVan
             GoneSeen++;
             if (!States.TryGetValue(id, out CState st)) return;
             st.Gone = true;
+            st.GoneAt = Time.time;
             st.Time = -1000f; // kehrt ab einem frischen Paket normal als neuer Stand zurueck
             st.PoseDue = false;
             try // fremde ZDO aus ihrem Sektor nehmen
@@ -845,7 +846,7 @@ namespace MelteVan
                 // the far classes.
                 Vector3 me = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : new Vector3(0, -9999f, 0);
                 ZDOMan man = ZDOMan.instance;
-                if (man == null) return;
+                if (man == null) { Prof.E(8); return; }
                 CrowdLod lod = CrowdLod.I;
                 // Trailing bytes shorter than a whole record are ignored.
                 for (int o = 0; o + recLen <= data.Length; o += recLen)
@@ -1038,6 +1039,8 @@ namespace MelteVan
             public float G0 = float.NaN;
             public bool Mounted;
             public bool Gone;
+            // Zeit (Time.time), seit der der Stand weg ist; Care entfernt ihn nach 300 s.
+            public float GoneAt;
             // Reiten laut ZDO, nur neu gelesen wenn sich deren Stand aendert.
             public bool MountZdo;
             public uint MountRev = 0xffffffff;

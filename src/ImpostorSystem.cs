@@ -699,8 +699,8 @@ namespace MelteVan {
                         m_baking = w.Key; m_bakeClip = w.Value; m_bakeFrame = 0;
                         // Failed parts, and parts whose bones cannot be set up, are dropped with
                         // Queued cleared. Their remaining jobs are discarded one by one by this
-                        // same check.
-                        if (m_baking.Failed || !BeginBake(m_baking)) { m_baking.Failed = true; m_baking.Queued = false; m_baking = null; continue; }
+                        // same check. A Ready part only loses this job and keeps its walking loops.
+                        if (m_baking.Failed || !BeginBake(m_baking)) { m_baking.Failed = !m_baking.Ready; m_baking.Queued = false; m_baking = null; continue; }
                         // Pads Frames and Done up to this clip index so it can be addressed.
                         while (m_baking.Frames.Count <= m_bakeClip) { m_baking.Frames.Add(null); m_baking.Done.Add(false); }
                         m_baking.Frames[m_bakeClip] = new Mesh[Clips[m_bakeClip].N];
@@ -734,9 +734,9 @@ namespace MelteVan {
             catch (Exception e)
             {
                 CrowdPlugin.Log.LogWarning("Impostor: Backen fehlgeschlagen: " + e.Message);
-                // An exception marks the current part failed and abandons its job; the loop does
-                // not resume in this call.
-                if (m_baking != null) { m_baking.Failed = true; m_baking.Queued = false; m_baking = null; }
+                // An exception marks the current part failed, unless it is Ready, and abandons its
+                // job; the loop does not resume in this call.
+                if (m_baking != null) { m_baking.Failed = !m_baking.Ready; m_baking.Queued = false; m_baking = null; }
             }
             SwBake.Stop();
         }

@@ -305,8 +305,9 @@ namespace MelteVan
             if (m_go != null) UnityEngine.Object.Destroy(m_go);
             if (m_clip != null) UnityEngine.Object.Destroy(m_clip);
             // The sample counters are kept, so a later Receive rebuilds the source through Ensure
-            // and continues from the same positions.
-            m_go = null; m_src = null; m_clip = null; m_started = false;
+            // and continues from the same positions; the filter chain goes with the object, so
+            // m_fx is cleared for SetMode to add it again.
+            m_go = null; m_src = null; m_clip = null; m_started = false; m_fx = false;
         }
     }
 }

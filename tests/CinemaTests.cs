@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -18,6 +19,15 @@ public class CinemaTests
         var p = r.Lines("[host] player:");
         Assert.Contains("god True ghost True fly True", p[1]);
         Assert.Equal(p[0], p[2]);
+    }
+
+    [Fact]
+    public void AutoDirectorWithoutHotspotsDoesNotFollowTheOwnParkedBody()
+    {
+        // alone on the server: no hotspots, and the feed lists only the own body, parked above the camera
+        var r = new HostRun().Run("-crowd_lowend 0 -server admin=1", "wait 2", "key F6", "wait 1", "key 3", "wait 2", "camera", "wait 4", "camera", "quit");
+        var y = r.Lines("[host] camera:").Select(l => float.Parse(Regex.Match(l, @"\([-\d.]+, ([-\d.]+),").Groups[1].Value, CultureInfo.InvariantCulture)).ToArray();
+        Assert.True(y.Length == 2 && Math.Abs(y[1] - y[0]) < 5, r.Output);
     }
 
     [Fact]

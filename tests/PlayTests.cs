@@ -84,9 +84,9 @@ public class PlayTests
     public void FarmIsBuilt()
     {
         var r = Click("Farm", 2);
-        // three herds of six; only animals that are characters and tameable are tamed
-        r.Contains("Pflanzen-Vorlagen 2", "Farm: gebaut, 1000 Pflanzen, 18 Tiere (", "Spieltest: Farm fertig nach", "stehen 1018, Tiere ");
-        Assert.Equal(Number(r, @"18 Tiere \((\d+) gezaehmt\)"), Number(r, @"stehen 1018, Tiere (\d+)"));
+        // three herds of six and one of two; only animals that are characters and tameable are tamed
+        r.Contains("Pflanzen-Vorlagen 2", "Farm: gebaut, 1000 Pflanzen, 20 Tiere (", "Spieltest: Farm fertig nach", "stehen 1020, Tiere ");
+        Assert.Equal(Number(r, @"20 Tiere \((\d+) gezaehmt\)"), Number(r, @"stehen 1020, Tiere (\d+)"));
     }
 
     [Fact]
@@ -172,7 +172,7 @@ public class PlayTests
     public void DirectorRunsItsLinesAndFilmsAShot()
     {
         string[] lines = { "hud 0", "goto 100 50", "info", "shot demo 2 orbit 100 50 20 10 0 90", "free", "hud 1",
-            "clear 100 50 8", "junk 100 50 15", "tanz 1" };
+            "clear 100 50 8", "junk 100 50 15", "shot bad x orbit", "tanz 1" };
         var input = new[] { "wait 1", "spawn Beech1 103 50", "spawn Wood 104 52", "spawn woodwall 100 53", "build woodwall 97 50",
                 "botspawn portal_wood 110 50", "botspawn woodwall 100 40", "botspawn Cart 105 50", "botspawn woodwall 130 50" }
             .Concat(Enumerable.Repeat(new[] { "camera", "wait 0.25" }, 64).SelectMany(x => x)).Concat(new[] { "quit" }).ToArray();
@@ -180,7 +180,7 @@ public class PlayTests
         Assert.False(File.Exists(Path.Combine(r.Dir, "dir", "director.txt")));
         foreach (var l in lines) r.Contains("Regie: > " + l);
         r.Contains("Regie: angekommen bei 100,50 (Ziel 100,50)", "Regie: Info: Figur (100, ", "Geist True",
-            "Regie: weggeraeumt 3", "Regie: Bot-Reste weg: 2", "Regie: unbekannt: tanz");
+            "Regie: weggeraeumt 3", "Regie: Bot-Reste weg: 2", "Regie: Fehler bei 'shot bad x orbit': ", "Regie: unbekannt: tanz");
         int frames = Number(r, @"Regie: Aufnahme demo: (\d+) Bilder \(\d+ echte\), 1280x720");
         Assert.InRange(frames, 55, 65);
         var show = Path.Combine(r.Dir, "out", "show");
