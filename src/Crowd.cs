@@ -41,7 +41,7 @@ namespace MelteVan
             foreach (Character c in all)
             {
                 if (c == null || !BaseAI.IsEnemy(self, c) || c.IsDead() || c.m_aiSkipTarget) continue;
-                if (cine && c == (Character)Player.m_localPlayer) continue;
+                if (cine && c == Player.m_localPlayer) continue;
                 BaseAI tb = c.GetBaseAI();
                 if (tb != null && tb.IsSleeping()) continue;
                 // Keys are squared distances, so a target 3 m away sorts by 9 and one 4 m away by

@@ -1140,10 +1140,10 @@ namespace MelteVan
             Add("net_out_kbs", NetOutRate());
             // Event rates are the counter change during the window divided by its seconds, floored
             // at 0.001 s.
-            Add("resetcloth_per_s", (NetFixPatches.RemoteResetCloth - m_rcStart) / Math.Max(0.001, (double)secs));
+            Add("resetcloth_per_s", (NetFixPatches.RemoteResetCloth - m_rcStart) / Math.Max(0.001, secs));
             Add("crowd_active", CrowdNetClient.Active ? 1 : 0);
-            Add("crowd_rec_s", (CrowdNetClient.Records - m_crStart) / Math.Max(0.001, (double)secs));
-            Add("crowd_kbs", (CrowdNetClient.Bytes - m_cbStart) / Math.Max(0.001, (double)secs) / 1024.0);
+            Add("crowd_rec_s", (CrowdNetClient.Records - m_crStart) / Math.Max(0.001, secs));
+            Add("crowd_kbs", (CrowdNetClient.Bytes - m_cbStart) / Math.Max(0.001, secs) / 1024.0);
             Add("imp_drawn", ImpostorSystem.I.DrawnPlayers);
             Add("imp_drawcalls", ImpostorSystem.I.DrawCalls);
             Add("imp_parts_ready", ImpostorSystem.I.PartsReady);
@@ -1156,9 +1156,9 @@ namespace MelteVan
                 Add("prof_" + Prof.Names[i] + "_avg", Prof.AvgMs(i));
                 Add("prof_" + Prof.Names[i] + "_max", Prof.MaxMs(i));
             }
-            Add("heavy_refresh_s", (CrowdLod.I.HeavyRefreshes - m_heavyStart) / Math.Max(0.001, (double)secs));
-            Add("imp_switch_s", (CrowdLod.I.ImpSwitches - m_swStart) / Math.Max(0.001, (double)secs));
-            Add("released_s", (CrowdLod.I.Released - m_relStart) / Math.Max(0.001, (double)secs));
+            Add("heavy_refresh_s", (CrowdLod.I.HeavyRefreshes - m_heavyStart) / Math.Max(0.001, secs));
+            Add("imp_switch_s", (CrowdLod.I.ImpSwitches - m_swStart) / Math.Max(0.001, secs));
+            Add("released_s", (CrowdLod.I.Released - m_relStart) / Math.Max(0.001, secs));
             Add("frame_max", m_frameMs.Count > 0 ? m_frameMs.Max() : 0);
             // 25 ms and 33.4 ms correspond to about 40 and 30 frames per second.
             Add("frames_over_25", m_frameMs.Count(x => x > 25f));

@@ -34,7 +34,7 @@ namespace MelteVan
             // A failing removal is swallowed so the local lists and flags below are still reset.
             try
             {
-                if ((Object)Minimap.instance != (Object)null)
+                if (Minimap.instance != null)
                 {
                     foreach (Minimap.PinData pin in s_pins)
                         Minimap.instance.RemovePin(pin);
@@ -75,7 +75,7 @@ namespace MelteVan
         {
             // Returns without clearing the dirty flag when there is no minimap, so the pending
             // list is placed on a later call.
-            if (!s_dirty || (Object)Minimap.instance == (Object)null) return;
+            if (!s_dirty || Minimap.instance == null) return;
             s_dirty = false;
             int before = s_pins.Count;
             try

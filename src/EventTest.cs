@@ -33,7 +33,7 @@ namespace MelteVan
             // "evtest_hit zone" takes the attacker only from players standing in the safe zone.
             new Terminal.ConsoleCommand("evtest_hit", "[test] hit yourself as a player and log the result", delegate (Terminal.ConsoleEventArgs args)
             {
-                if ((Object)s_i != (Object)null)
+                if (s_i != null)
                     s_i.StartCoroutine(s_i.HitNow(args.Length >= 2 && args[1] == "zone"));
             });
             CrowdPlugin.Log.LogInfo("Event-Test: aktiv");
@@ -47,7 +47,7 @@ namespace MelteVan
         private IEnumerator HitNow(bool fromZone = false)
         {
             Player p = Player.m_localPlayer;
-            if ((Object)p == (Object)null)
+            if (p == null)
             {
                 L("Treffer jetzt: keine Figur");
                 yield break;
@@ -68,11 +68,11 @@ namespace MelteVan
             // Takes the first other player, and in zone mode only one inside the zone with no
             // margin. Without one, the player stays their own attacker.
             foreach (Player o in Player.GetAllPlayers())
-                if ((Object)o != (Object)null && (object)o != (object)p
+                if (o != null && (object)o != (object)p
                     && (!fromZone || SpawnGuard.InSafeZone(o.transform.position, 0f)))
                 { att = o; break; }
             // Zone mode with no qualifying player restores the flags and stops without hitting.
-            if (fromZone && (Object)att == (Object)p)
+            if (fromZone && att == p)
             {
                 L("Treffer jetzt: kein anderer Spieler in der Schutzzone geladen (" + Player.GetAllPlayers().Count + " Spieler-Objekte)");
                 p.SetPVP(pvp);
@@ -86,7 +86,7 @@ namespace MelteVan
             float hp = p.GetHealth();
             // Distance to the spawn is measured flat, with both heights set to 0, and rounded to
             // whole metres.
-            L("Treffer jetzt: Leben " + F(hp0) + " -> " + F(hp) + ", Angreifer " + ((Object)att == (Object)p ? "selbst" : fromZone ? "anderer Spieler in der Zone" : "anderer Spieler") + ", Schutz " + SpawnGuard.IsProtected + ", in Zone " + SpawnGuard.InZone + ", geblockt +" + (SpawnGuard.Blocked - blocked0) + ", Abstand zum Spawn " + Vector3.Distance(new Vector3(p.transform.position.x, 0f, p.transform.position.z), new Vector3(EventCfg.SafeCenter.x, 0f, EventCfg.SafeCenter.z)).ToString("0") + " m");
+            L("Treffer jetzt: Leben " + F(hp0) + " -> " + F(hp) + ", Angreifer " + (att == p ? "selbst" : fromZone ? "anderer Spieler in der Zone" : "anderer Spieler") + ", Schutz " + SpawnGuard.IsProtected + ", in Zone " + SpawnGuard.InZone + ", geblockt +" + (SpawnGuard.Blocked - blocked0) + ", Abstand zum Spawn " + Vector3.Distance(new Vector3(p.transform.position.x, 0f, p.transform.position.z), new Vector3(EventCfg.SafeCenter.x, 0f, EventCfg.SafeCenter.z)).ToString("0") + " m");
             // Heals exactly what was lost, so a drop from 100 to 93 heals 7.
             if (hp < hp0) p.Heal(hp0 - hp, false);
             p.SetPVP(pvp);
@@ -100,7 +100,7 @@ namespace MelteVan
             // After Run has started, Update does nothing for the rest of the session.
             if (m_started) return;
             Player p = Player.m_localPlayer;
-            if ((Object)p == (Object)null || p.InIntro() || !EventNet.Connected) return;
+            if (p == null || p.InIntro() || !EventNet.Connected) return;
             m_started = true;
             StartCoroutine(Run());
         }
@@ -109,7 +109,7 @@ namespace MelteVan
         {
             yield return new WaitForSeconds(12f);
             Player p = Player.m_localPlayer;
-            if ((Object)p == (Object)null) { L("keine Figur"); yield break; }
+            if (p == null) { L("keine Figur"); yield break; }
             L("Einstellungen: Version " + EventCfg.Version + ", voice " + EventCfg.Voice + " " + EventCfg.VoiceRange + " m, spawnprot " + EventCfg.SpawnProtect + ", safe " + EventCfg.SafeRadius + " bei " + EventCfg.SafeCenter.x.ToString("0") + "," + EventCfg.SafeCenter.z.ToString("0") + ", admin " + EventCfg.Admin + ", motd '" + EventCfg.Motd + "'");
             // The protection zone: in the middle, inside the edge and outside.
             if (EventCfg.SafeRadius > 0f)
@@ -136,9 +136,9 @@ namespace MelteVan
             Character att = p;
             // Unlike the zone variant, this takes any other player regardless of position.
             foreach (Player o in Player.GetAllPlayers())
-                if ((Object)o != (Object)null && (object)o != (object)p) { att = o; break; }
+                if (o != null && (object)o != (object)p) { att = o; break; }
             hit.SetAttacker(att);
-            L("Angreifer fuer den Test: " + ((Object)att == (Object)p ? "ich selbst (kein zweiter Spieler da)" : "anderer Spieler"));
+            L("Angreifer fuer den Test: " + (att == p ? "ich selbst (kein zweiter Spieler da)" : "anderer Spieler"));
             try { p.Damage(hit); } catch (System.Exception e) { L("Treffer-Fehler " + e.Message); }
             yield return new WaitForSeconds(1.5f);
             float hp1 = p.GetHealth();
@@ -151,8 +151,8 @@ namespace MelteVan
             Player other = null;
             // This hit needs a real second player, with no fallback to self.
             foreach (Player o in Player.GetAllPlayers())
-                if ((Object)o != (Object)null && (object)o != (object)p) { other = o; break; }
-            if ((Object)other != (Object)null)
+                if (o != null && (object)o != (object)p) { other = o; break; }
+            if (other != null)
             {
                 hp0 = p.GetHealth();
                 HitData hit2 = new HitData();
@@ -202,8 +202,8 @@ namespace MelteVan
                         // Four samples per mode: modes 1 and 2 take 16 s each, mode 3 takes 40 s.
                         yield return new WaitForSeconds(m == 3 ? 10f : 4f);
                         // Logs the zero vector when there is no game camera.
-                        Vector3 cam = GameCamera.instance != (Object)null ? GameCamera.instance.transform.position : Vector3.zero;
-                        L("Kino Modus " + m + ": Kamera " + cam.ToString("F0") + ", Figur " + p.transform.position.ToString("F0") + ", freie Kamera " + GameCamera.InFreeFly() + ", HUD aus " + (Hud.instance != (Object)null && Hud.instance.m_userHidden));
+                        Vector3 cam = GameCamera.instance != null ? GameCamera.instance.transform.position : Vector3.zero;
+                        L("Kino Modus " + m + ": Kamera " + cam.ToString("F0") + ", Figur " + p.transform.position.ToString("F0") + ", freie Kamera " + GameCamera.InFreeFly() + ", HUD aus " + (Hud.instance != null && Hud.instance.m_userHidden));
                     }
                 }
                 // Stop restores the player.

@@ -354,7 +354,7 @@ namespace MelteVan
                         hit.m_pushForce = 5f;
                         // Velocity is 25 along the line plus 0.12 upward per metre of distance,
                         // capped at 6: 30 m gives 3.6, and 60 m gives 6.
-                        pr.Setup((Character)Player.m_localPlayer,
+                        pr.Setup(Player.m_localPlayer,
                             dir * 25f + Vector3.up * Mathf.Min(6f, dist * 0.12f),
                             10f, hit, null, null);
                         Shots++;

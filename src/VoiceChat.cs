@@ -440,7 +440,7 @@ namespace MelteVan
             // An unknown codec, or a missing Steam, yields 0 samples.
             if (codec != CodecSteam || !SteamOk()) { return 0; }
             uint size;
-            var r = Steamworks.SteamUser.DecompressVoice(data, (uint)n, s_pcmB, (uint)s_pcmB.Length, out size, (uint)Rate);
+            var r = Steamworks.SteamUser.DecompressVoice(data, (uint)n, s_pcmB, (uint)s_pcmB.Length, out size, Rate);
             if (r != Steamworks.EVoiceResult.k_EVoiceResultOK) { DecodeErrors++; return 0; }
             // size is in bytes of 16-bit PCM. For example, 9600 bytes is 4800 samples, or 0.2 s at
             // 24 kHz.
