@@ -48,7 +48,7 @@ namespace MelteVan
         /// Refill rate per second and also the bucket's capacity; the bucket starts full.
         /// </summary>
         public static float FxPerSec = 40f;
-        private static float s_fxTokens = 40f;
+        private static float s_fxTokens = FxPerSec;
         private static float s_fxLast;
         private static int s_fxCount;
         /// <summary>
@@ -61,7 +61,7 @@ namespace MelteVan
         /// </summary>
         public static float FragPerSec = 15f;
         public static float FragNear = 35f;
-        private static float s_fragTokens = 15f;
+        private static float s_fragTokens = FragPerSec;
         private static float s_fragLast;
         public static long FxSkipped;
         public static long FragSkipped;

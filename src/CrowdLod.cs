@@ -1091,23 +1091,23 @@ namespace MelteVan
             if (now >= m_nextTiers)
             {
                 m_nextTiers = now + 0.25f;
-                Prof.B(0);
+                Prof.B(Prof.Tiers);
                 UpdateTiers(now);
-                Prof.E(0);
+                Prof.E(Prof.Tiers);
             }
             // Ghost work and tiering above run even when off, so that restores and ghost cleanup
             // still happen.
             if (!S.Any) return;
 
             // The impostor tick gets a larger budget argument in bench mode.
-            if (S.Impostor) { Prof.B(2); ImpostorSystem.I.Tick(CrowdPlugin.Bench ? 4f : 2f); Prof.E(2); }
+            if (S.Impostor) { Prof.B(Prof.ImpBake); ImpostorSystem.I.Tick(CrowdPlugin.Bench ? 4f : 2f); Prof.E(Prof.ImpBake); }
 
-            Prof.B(3);
+            Prof.B(Prof.Budget);
             // Animation mode 1 uses fixed rates, 3 and 4 a per-frame budget; other modes leave the
             // animators to Unity.
             if (S.Anim == 1) RateLoop(now);
             else if (S.Anim == 3 || S.Anim == 4) BudgetLoop(now);
-            Prof.E(3);
+            Prof.E(Prof.Budget);
         }
 
         // Nah an der Kamera in jedem Bild, mit zunehmender Entfernung seltener.
@@ -1289,7 +1289,7 @@ namespace MelteVan
                 if (p == null || p == me) continue;
                 if (!m_states.TryGetValue(p, out PState st))
                 {
-                    Prof.B(9); st = Create(p); Prof.E(9);
+                    Prof.B(Prof.Create); st = Create(p); Prof.E(Prof.Create);
                     if (st == null) continue;
                     m_states[p] = st;
                     if (st.Vis != null) ByVis[st.Vis] = st;
@@ -1420,7 +1420,7 @@ namespace MelteVan
                 {
                     st.Inited = true;
                     st.EquipHash = hash;
-                    Prof.B(1); RefreshParts(st); Prof.E(1);
+                    Prof.B(Prof.Refresh); RefreshParts(st); Prof.E(Prof.Refresh);
                     st.Tier = -1;
                     st.NextRefresh = now + 20f + (float)m_rng.NextDouble() * 5f;
                 }
@@ -1441,12 +1441,12 @@ namespace MelteVan
                     HeavyRefreshes++;
                     if (st.PendLeft > 0) { st.PendLeft--; st.PendAt = now + 1.5f; }
                     st.NextRefresh = now + 20f + (float)m_rng.NextDouble() * 5f;
-                    Prof.B(1);
+                    Prof.B(Prof.Refresh);
                     // An impostor rebuilds its look. Otherwise tier -1 makes SetTier apply the
                     // settings to renderers that appeared since.
                     if (st.ImpOn) RefreshImpostor(st);
                     else { RefreshParts(st); st.Tier = -1; }
-                    Prof.E(1);
+                    Prof.E(Prof.Refresh);
                 }
 
                 // When SetTier throws, the tier is still recorded, so it is not retried on every
@@ -2019,7 +2019,7 @@ namespace MelteVan
             {
                 float now = Time.time, dt = Time.deltaTime;
 
-                Prof.B(4);
+                Prof.B(Prof.LatePre);
                 m_imp.Clear();
                 for (int i = 0; i < m_list.Count; i++)
                 {
@@ -2044,10 +2044,10 @@ namespace MelteVan
                 CrowdNetClient.RefreshRel();
                 imp.BeginFrame(cam);
 
-                Prof.E(4);
+                Prof.E(Prof.LatePre);
 
                 // Pro Figur unabhaengig, jeder Durchlauf schreibt nur an seinem Eintrag.
-                Prof.B(5);
+                Prof.B(Prof.Par);
                 SwImpPar.Start();
                 // Transforms of dormant real figures are moved only afterwards, on the main
                 // thread.
@@ -2058,10 +2058,10 @@ namespace MelteVan
                     imp.Compute(st);
                 });
                 SwImpPar.Stop();
-                Prof.E(5);
+                Prof.E(Prof.Par);
 
                 // Ruhende echte Figuren gelegentlich an die gezeichnete Stelle setzen.
-                Prof.B(7);
+                Prof.B(Prof.Coll);
                 // Every 0.15 to 0.2 s, with jitter, the transform is moved to the draw pose, so
                 // the game object stays near where the figure is drawn.
                 foreach (PState st in m_imp)
@@ -2072,11 +2072,11 @@ namespace MelteVan
                         st.P.transform.SetPositionAndRotation(st.DrawPos, st.DrawRot);
                     }
                 }
-                Prof.E(7);
+                Prof.E(Prof.Coll);
 
-                Prof.B(6);
+                Prof.B(Prof.Submit);
                 imp.Submit(m_imp);
-                Prof.E(6);
+                Prof.E(Prof.Submit);
                 if (ProbeOn) MotionProbe(dt);
             }
             catch (Exception e) { CrowdPlugin.Log.LogWarning("Impostor: " + e); }

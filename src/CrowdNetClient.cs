@@ -791,7 +791,7 @@ namespace MelteVan
 
         private static void OnCrowd(ZRpc rpc, ZPackage pkg)
         {
-            Prof.B(8);
+            Prof.B(Prof.Net);
             try
             {
                 Packets++;
@@ -846,7 +846,7 @@ namespace MelteVan
                 // the far classes.
                 Vector3 me = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : new Vector3(0, -9999f, 0);
                 ZDOMan man = ZDOMan.instance;
-                if (man == null) { Prof.E(8); return; }
+                if (man == null) { Prof.E(Prof.Net); return; }
                 CrowdLod lod = CrowdLod.I;
                 // Trailing bytes shorter than a whole record are ignored.
                 for (int o = 0; o + recLen <= data.Length; o += recLen)
@@ -1019,7 +1019,7 @@ namespace MelteVan
                 // Any decode error drops the rest of the packet.
                 CrowdPlugin.Log.LogWarning("CrowdNet: Paket kaputt: " + e.Message);
             }
-            Prof.E(8);
+            Prof.E(Prof.Net);
         }
 
         /// <summary>

@@ -93,7 +93,7 @@ namespace MelteVan
             m_go = new GameObject("RustyVoice_" + Uid);
             UnityEngine.Object.DontDestroyOnLoad(m_go);
             m_src = m_go.AddComponent<AudioSource>();
-            m_clip = AudioClip.Create("voice_" + Uid, Len, 1, 24000, false);
+            m_clip = AudioClip.Create("voice_" + Uid, Len, 1, VoiceChat.Rate, false);
             if (s_zeroLen == null || s_zeroLen.Length != Len) s_zeroLen = new float[Len];
             m_clip.SetData(s_zeroLen, 0);
             m_src.clip = m_clip;
@@ -184,7 +184,7 @@ namespace MelteVan
                 m_lastUnder = Time.unscaledTime;
             }
             // At 120 ms this is 24000 × 0.12 = 2880 samples.
-            int target = (int)(24000 * m_jitterMs / 1000f);
+            int target = (int)(VoiceChat.Rate * m_jitterMs / 1000f);
             int cap = 12000;
             // While playing, a backlog above 12000 samples (0.5 s) makes the read head jump so
             // only the target amount remains, and older queued audio is skipped.
