@@ -49,7 +49,7 @@ namespace MelteVan
     }
 
     /// <summary>
-    /// Netz-Test, Stufe 2: ResetCloth der Fremden leer machen.
+    /// Netz-Test: ResetCloth der Fremden leer machen.
     /// Fremde Spieler zaehlen in RemoteResetCloth. Mit netfix wird der
     /// Aufruf unterdrueckt: laufen die Cloths ueber die Umschaltung
     /// (Stufe ab ClothMinTier), bleibt alles wie es ist, sonst werden die
@@ -98,8 +98,8 @@ namespace MelteVan
 
     /// <summary>
     /// Die CustomFixedUpdate-Patches am Figurenrumpf: der Basisteil der
-    /// Fremden je Neustart einmal
-    /// (Vorgaben_Charaktere_UI.md §5.3). Nur fremde Spieler; alles andere
+    /// Fremden je Neustart einmal.
+    /// Nur fremde Spieler; alles andere
     /// laeuft vanilla weiter.
     /// </summary>
     internal static class FixedGuardPatches
@@ -180,7 +180,7 @@ namespace MelteVan
         public static long Skipped;
 
         /// <summary>
-        /// Vorgaben_Charaktere_UI.md §5.4: ab der Obergrenze werden Rufe und
+        /// Ab der Obergrenze werden Rufe und
         /// Pings neuer Quellen uebersprungen. Quellen mit vorhandenem Text und
         /// der nahe Kreis bleiben bis zur doppelten Obergrenze.
         /// </summary>

@@ -16,8 +16,8 @@ using UnityEngine;
 namespace MelteVan
 {
     /// <summary>
-    /// Netz-Test: fügt ZSteamSocket per Einschleusung eine
-    /// Wanddauer ein. Gelesene Pakete warten zuerst in einer Schlange,
+    /// Netz-Test: fügt ZSteamSocket per Harmony-Patch eine
+    /// Verzögerung ein. Gelesene Pakete warten zuerst in einer Schlange,
     /// gesendete werden erst verschickt wenn sie fällig sind. -crowd_netlag "40 20 30 0.5":
     /// 40 ms fest, 20 ms Schwankung, alle ~30 s 0,5 s Stillstand (0 aus).
     /// </summary>
@@ -105,7 +105,7 @@ namespace MelteVan
             return t < s_stallUntil ? s_stallUntil : t;
         }
 
-        private static Queue<Item> Q(Dictionary<ZSteamSocket, Queue<Item>> d, ZSteamSocket s)
+        private static Queue<Item> QueueFor(Dictionary<ZSteamSocket, Queue<Item>> d, ZSteamSocket s)
         {
             Queue<Item> q;
             if (!d.TryGetValue(s, out q)) { q = new Queue<Item>(); d[s] = q; }
@@ -115,7 +115,7 @@ namespace MelteVan
         private static void RecvPost(ZSteamSocket __instance, ref ZPackage __result)
         {
             if (!On || s_pass) return;
-            Queue<Item> q = Q(s_in, __instance);
+            Queue<Item> q = QueueFor(s_in, __instance);
             if (__result != null)
             {
                 q.Enqueue(new Item { P = __result, At = Due() });
@@ -136,7 +136,7 @@ namespace MelteVan
                 }
                 finally { s_pass = false; }
             }
-            else Due(); // auch leere Runden verbrauchen Haenger-Operation
+            else Due(); // auch leere Runden starten faellige Haenger
             // Outgoing packets only leave while Recv is being called on the same socket.
             float now = Time.realtimeSinceStartup;
             Queue<Item> so;
@@ -163,7 +163,7 @@ namespace MelteVan
             if (!On || s_pass) return true;
             if (pkg == null || pkg.Size() == 0) return true;
             // Kopie anlegen, der Aufrufer kippt sein Paket direkt danach
-            Q(s_out, __instance).Enqueue(new Item { P = new ZPackage(pkg.GetArray()), At = Due() });
+            QueueFor(s_out, __instance).Enqueue(new Item { P = new ZPackage(pkg.GetArray()), At = Due() });
             return false;
         }
 
