@@ -35,9 +35,9 @@ namespace MelteVan
         }
         [HarmonyPatch(typeof(PlayerController), "TakeInput")]
         [HarmonyPostfix]
-        private static void Input1(ref bool __result) { if (Cinema.Active) __result = false; }
+        private static void ControllerInput(ref bool __result) { if (Cinema.Active) __result = false; }
         [HarmonyPatch(typeof(Player), "TakeInput")]
         [HarmonyPostfix]
-        private static void Input2(ref bool __result) { if (Cinema.Active) __result = false; }
+        private static void PlayerInput(ref bool __result) { if (Cinema.Active) __result = false; }
     }
 }

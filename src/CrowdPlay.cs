@@ -135,8 +135,8 @@ public class CrowdPlay : MonoBehaviour
         }
         if (CrowdPortals.Spawned.Count > 0) s_lines.Add("Portale: " + CrowdPortals.Made + " gebaut, verbunden " + CrowdPortals.Connected());
         if (CrowdVehicles.Info != "") s_lines.Add("Fahrzeuge: " + CrowdVehicles.Info);
-        if (CrowdSiege2.Info != "") s_lines.Add("Belagerung: " + CrowdSiege2.Info + " | Schuesse " + CrowdSiege2.Shots
-                                                + ", Stoesse " + CrowdSiege2.Pushes + ", Brennstoff " + CrowdSiege2.Fueled + "x");
+        if (CrowdSiege.Info != "") s_lines.Add("Belagerung: " + CrowdSiege.Info + " | Schuesse " + CrowdSiege.Shots
+                                                + ", Stoesse " + CrowdSiege.Pushes + ", Brennstoff " + CrowdSiege.Fueled + "x");
         if (CrowdMagic.Info != "") s_lines.Add("Magie: " + CrowdMagic.Info + " | Schuesse " + CrowdMagic.Shots
                                                + ", Beschwoerungen " + CrowdMagic.Summons + ", Fehler " + CrowdMagic.Fails);
         if (CrowdBoss.Info != "") s_lines.Add("Boss: " + CrowdBoss.Info);
@@ -203,7 +203,7 @@ public class CrowdPlay : MonoBehaviour
                 break;
             case "Portale": stages = new[] { CrowdPortals.Build(c, 100, 10, st) }; break;
             case "Fahrzeuge": stages = new[] { CrowdVehicles.Run(c, 20, 10, 10, 180f) }; break;
-            case "Belagerung": stages = new[] { CrowdSiege2.Run(c, 20f, 8, 8, 10, 10f, 180f) }; break;
+            case "Belagerung": stages = new[] { CrowdSiege.Run(c, 20f, 8, 8, 10, 10f, 180f) }; break;
             case "Magie": stages = new[] { CrowdMagic.Run(c, 50f, 100, 120f) }; break;
             case "Boss": stages = new[] { CrowdBoss.Run(c, "Boss", 100f, 120f) }; break;
             default: return;

@@ -5,7 +5,7 @@
  * under water. The clearing methods walk every zone that overlaps an area and filter that zone's
  * network objects by shape, by prefab components (cached per prefab hash) or by creator and UID.
  * Each match is removed through its loaded instance after claiming ownership, or directly as a
- * network object when no instance is loaded. CrowdSiege2.Run is a coroutine that spawns rams,
+ * network object when no instance is loaded. CrowdSiege.Run is a coroutine that spawns rams,
  * catapults and carts in rings, then each frame refuels and pushes the rams and fires catapult
  * projectiles on ballistic arcs until its time runs out or CrowdPlay.TestGen changes. Searches
  * return false without WorldGenerator.instance, and clearing returns 0 without the ZDOMan and
@@ -581,7 +581,7 @@ namespace MelteVan
     }
 
     /// <summary>Belagerung: Rammen, Katapulte und Karren im Ring um das Zentrum.</summary>
-    internal static class CrowdSiege2
+    internal static class CrowdSiege
     {
         public static string Info = "";
         public static long Shots, Pushes, Fueled;

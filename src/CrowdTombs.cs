@@ -30,7 +30,7 @@ public static class CrowdTombs
     /// Shown and SyncOn start as true, and Tick only touches components when the desired state
     /// differs from these flags.
     /// </summary>
-    private class T
+    private class Tomb
     {
         public TombStone Ts;
         public Behaviour[] Canvases;     // ihre Schilder
@@ -56,11 +56,11 @@ public static class CrowdTombs
         public bool Shown = true;
         public bool SyncOn = true;
     }
-    private static readonly List<T> s_list = new List<T>();
+    private static readonly List<Tomb> s_list = new List<Tomb>();
     /// <summary>
     /// Sorts in ascending order, nearest stone first.
     /// </summary>
-    private static readonly System.Comparison<T> s_byDist =
+    private static readonly System.Comparison<Tomb> s_byDist =
         (x, y) => x.D.CompareTo(y.D);
     private static float s_next;
     public static int SyncOff;          // so viele ohne Positionsabgleich
@@ -111,7 +111,7 @@ public static class CrowdTombs
             Behaviour[] canvases = System.Array.FindAll(all,
                 b => b != null && b.GetType().Name == "Canvas");
             if (canvases.Length == 0) return;
-            s_list.Add(new T
+            s_list.Add(new Tomb
             {
                 Ts = __instance, Canvases = canvases,
                 Sync = __instance.GetComponent<ZSyncTransform>(),
@@ -140,12 +140,12 @@ public static class CrowdTombs
         Tracked = s_list.Count;
         if (local == null || s_list.Count == 0) { TextsOn = 0; return; }
         Vector3 lp = local.transform.position;
-        foreach (T t in s_list) t.D = (t.Ts.transform.position - lp).sqrMagnitude;
+        foreach (Tomb t in s_list) t.D = (t.Ts.transform.position - lp).sqrMagnitude;
         s_list.Sort(s_byDist);
         int shown = 0;
         float lim = TextDist * TextDist;
         float now = Time.unscaledTime;
-        foreach (T t in s_list)
+        foreach (Tomb t in s_list)
         {
             // Because the list is sorted, only the nearest MaxTexts stones within TextDist get
             // labels. With 12 and 20 m, the 13th stone stays hidden even at 10 m.
@@ -213,7 +213,7 @@ public static class CrowdTombs
         TextsOn = shown;
         int off = 0, fz = 0;
         // These counts are taken after the loop, so they show the state after this pass.
-        foreach (T t in s_list) { if (!t.SyncOn) off++; if (t.Frozen) fz++; }
+        foreach (Tomb t in s_list) { if (!t.SyncOn) off++; if (t.Frozen) fz++; }
         SyncOff = off;
         FrozenCount = fz;
     }
@@ -225,7 +225,7 @@ public static class CrowdTombs
 
     // Fremde Steine einfrieren, sobald sich ihre Daten eine Weile nicht mehr
     // geändert haben; jede Änderung taut sie wieder auf.
-    private static void FreezeCheck(T t, float now)
+    private static void FreezeCheck(Tomb t, float now)
     {
         try
         {
@@ -273,7 +273,7 @@ public static class CrowdTombs
     /// Particles and shadows are not restored here; the next Tick turns them back on, because their
     /// state depends on Frozen.
     /// </summary>
-    private static void Unfreeze(T t)
+    private static void Unfreeze(Tomb t)
     {
         t.Frozen = false;
         Unfrozen++;

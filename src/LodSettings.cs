@@ -154,10 +154,10 @@ namespace MelteVan
         /// One tracked mount: its object, its rider's id, and its Rigidbody and ZNetView looked up
         /// once at creation.
         /// </summary>
-        private class M { public GameObject Go; public ZDOID Rider; public Rigidbody Rb; public ZNetView Nv; }
+        private class Mount { public GameObject Go; public ZDOID Rider; public Rigidbody Rb; public ZNetView Nv; }
         private static readonly int s_lox = StringExtensionMethods.GetStableHashCode("Lox");
         private static readonly int s_mountMark = StringExtensionMethods.GetStableHashCode("rlt_mount");
-        private static readonly List<M> s_list = new List<M>();
+        private static readonly List<Mount> s_list = new List<Mount>();
         public static int NoRider;
 
         public static int Count { get { return s_list.Count; } }
@@ -173,7 +173,7 @@ namespace MelteVan
             if (zdo.m_uid.ID != 2u && zdo.GetInt(s_mountMark, 0) != 1 &&
                 !CrowdScenes.IsBotUid(zdo.m_uid.UserID)) return;
             // The rider is the same user's ZDOID with id 1.
-            var m = new M { Go = go, Rider = new ZDOID(zdo.m_uid.UserID, 1u),
+            var m = new Mount { Go = go, Rider = new ZDOID(zdo.m_uid.UserID, 1u),
                 Rb = go.GetComponent<Rigidbody>(), Nv = go.GetComponent<ZNetView>() };
             var st = go.GetComponent<ZSyncTransform>();
             // Sync and physics are switched off so they no longer move the mount, and trails stop;
