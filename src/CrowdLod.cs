@@ -1229,8 +1229,6 @@ namespace MelteVan
         int m_ownColId;
         public static long CollideIgnored;
 
-        static int now_frame => Time.frameCount;
-
         // Den eigenen Spieler nicht mit nahen fremden Spielern zusammenstossen lassen. Alle 120 Bilder
         // erneuert, falls ein Collider neu aufgebaut wurde.
         void IgnorePlayerCollisions()
@@ -1254,10 +1252,10 @@ namespace MelteVan
                 if (st.Col == null) st.Col = st.P.GetComponent<CapsuleCollider>();
                 if (st.Col == null || !st.Col.enabled || !st.Col.gameObject.activeInHierarchy) { st.ColFor = 0; continue; }
                 // A pair is set again after 120 frames even with the same own collider.
-                if (st.ColFor == m_ownColId && now_frame - st.ColFrame < 120) continue;
+                if (st.ColFor == m_ownColId && Time.frameCount - st.ColFrame < 120) continue;
                 Physics.IgnoreCollision(m_ownCol, st.Col, true);
                 st.ColFor = m_ownColId;
-                st.ColFrame = now_frame;
+                st.ColFrame = Time.frameCount;
                 CollideIgnored++;
             }
         }
@@ -1336,7 +1334,6 @@ namespace MelteVan
             Visible = 0;
             ImpCount = 0;
             Array.Clear(TierCount, 0, 4);
-            ImpCount = 0;
 
             // Per-pass budgets: heavy part refreshes and switches back to real.
             int heavy = HeavyPerTick;
@@ -1358,9 +1355,9 @@ namespace MelteVan
                     ? (i < S.ImpFull + 6 || st.Dist < S.ImpDist + 5f) && i < S.RealMax + 8
                     : (i < S.ImpFull || st.Dist < S.ImpDist) && i < S.RealMax - 4;
                 // True for every figure with a game object, including impostors.
-                bool real2 = !st.Ghost && st.P != null;
+                bool hasObject = !st.Ghost && st.P != null;
                 // Als Objekt behalten: die echten und ein Band dahinter.
-                bool inst = real || (real2 ? (i < S.InstMax + S.InstBand && st.Dist < S.InstDist + 10f)
+                bool inst = real || (hasObject ? (i < S.InstMax + S.InstBand && st.Dist < S.InstDist + 10f)
                                            : (i < S.InstMax && st.Dist < S.InstDist));
 
                 ZDOID gid = st.Ghost ? st.Id : (st.Zdo != null ? st.Zdo.m_uid : ZDOID.None);
@@ -1926,12 +1923,12 @@ namespace MelteVan
         {
             System.Globalization.CultureInfo iv = System.Globalization.CultureInfo.InvariantCulture;
             double mins = ProbeFigSec / 60.0;
-            string northral = "Bewegung (" + ProbeFigs + " Figuren < 120 m): Sprints " + ProbeSprints + ", Spruenge " + ProbeJumps
+            string head = "Bewegung (" + ProbeFigs + " Figuren < 120 m): Sprints " + ProbeSprints + ", Spruenge " + ProbeJumps
                 + (mins > 0 ? " = " + ((ProbeSprints + ProbeJumps) / mins * 100.0).ToString("0", iv) + " je 100 Figuren-Minuten, zu schnell " + (ProbeFastSec / ProbeFigSec * 1000.0).ToString("0.0", iv) + " Promille der Zeit" : "");
-            northral += ", Haenger " + (ProbeMoveSec > 0 ? (ProbeStallSec / ProbeMoveSec * 1000.0).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) : "-") + " Promille der Laufzeit";
+            head += ", Haenger " + (ProbeMoveSec > 0 ? (ProbeStallSec / ProbeMoveSec * 1000.0).ToString("0.0", iv) : "-") + " Promille der Laufzeit";
             // The stall times are reset before the report string is assembled.
             ProbeStallSec = ProbeMoveSec = 0;
-            string r = northral + ", davon echte Figuren " + ProbeLive + ", Wechsel echt/vereinfacht " + ProbeSwitch + " (mit Ruck " + ProbeSwitchJump + ")" + m_probeNotes;
+            string r = head + ", davon echte Figuren " + ProbeLive + ", Wechsel echt/vereinfacht " + ProbeSwitch + " (mit Ruck " + ProbeSwitchJump + ")" + m_probeNotes;
             ProbeSprints = ProbeJumps = ProbeLive = ProbeSwitch = ProbeSwitchJump = 0; ProbeFigSec = ProbeFastSec = 0;
             m_probeNotes.Length = 0; m_probeNoteN = 0;
             return r;
@@ -1977,11 +1974,11 @@ namespace MelteVan
             {
                 MeleeWeaponTrail tr = all[i] as MeleeWeaponTrail;
                 if (tr == null) continue;
-                Vector3 now = tr.transform.position;
+                Vector3 pos = tr.transform.position;
                 bool known = m_trailLast.TryGetValue(tr, out Vector3 before);
-                m_trailLast[tr] = now;
+                m_trailLast[tr] = pos;
                 if (!known) { ClearTrail(tr); continue; }   // neu aufgetaucht oder aus dem Pool geholt
-                if ((now - before).sqrMagnitude <= 9f) continue;   // mehr als 3 m in einem Bild: Sprung
+                if ((pos - before).sqrMagnitude <= 9f) continue;   // mehr als 3 m in einem Bild: Sprung
                 ClearTrail(tr);
                 TrailJumps++;
                 Transform root = tr.transform.root;
@@ -2249,9 +2246,9 @@ namespace MelteVan
         /// Same matching for behaviour arrays: flags of known entries are kept, and new ones start
         /// false.
         /// </summary>
-        static Behaviour[] Keep(Behaviour[] old, bool[] oldOff, List<Behaviour> now, out bool[] off)
+        static Behaviour[] Keep(Behaviour[] old, bool[] oldOff, List<Behaviour> current, out bool[] off)
         {
-            Behaviour[] arr = now.ToArray();
+            Behaviour[] arr = current.ToArray();
             off = new bool[arr.Length];
             for (int i = 0; i < arr.Length; i++)
             {
