@@ -465,42 +465,42 @@ namespace MelteVan
             if (own.GetInt(s_inWater, 0) != 0) flg |= 8;
             if (own.GetInt(s_encumbered, 0) != 0) flg |= 16;
             // Steht der Spieler auf etwas, die Stelle relativ dazu; kurz nach dem Verlassen selbst weiter gemerkt.
-            ZDOID peer = ZDOID.None;
+            ZDOID par = ZDOID.None;
             Vector3 rpos = Vector3.zero;
             float ryaw = 0;
             if (RelOn)
             {
                 try
                 {
-                    ZDOID haveP; string haveD; Vector3 haveV; Quaternion haveQ;
+                    ZDOID parent; string attachJoint; Vector3 relPos; Quaternion relRot;
                     // Relative data is taken only when the player reports a parent with an empty
                     // second value; each such hit renews the remembered carrier for 1.5 s.
-                    if (pl.GetRelativePosition(out haveP, out haveD, out haveV, out haveQ, out _) &&
-                        !haveP.IsNone() && string.IsNullOrEmpty(haveD))
+                    if (pl.GetRelativePosition(out parent, out attachJoint, out relPos, out relRot, out _) &&
+                        !parent.IsNone() && string.IsNullOrEmpty(attachJoint))
                     {
-                        peer = haveP; rpos = haveV; ryaw = haveQ.eulerAngles.y;
-                        s_stickPar = haveP; s_stickUntil = now + 1.5f;
+                        par = parent; rpos = relPos; ryaw = relRot.eulerAngles.y;
+                        s_stickPar = parent; s_stickUntil = now + 1.5f;
                     }
                     else if (!s_stickPar.IsNone() && now < s_stickUntil && ZNetScene.instance != null)
                     {
                         // das Feld hat sich gerade verzogen: was nicht aus dem Feld kommt, wird selbst gemerkt
-                        GameObject abl = ZNetScene.instance.FindInstance(s_stickPar);
-                        if (abl != null)
+                        GameObject carrier = ZNetScene.instance.FindInstance(s_stickPar);
+                        if (carrier != null)
                         {
-                            Vector3 r = abl.transform.InverseTransformPoint(pos);
+                            Vector3 r = carrier.transform.InverseTransformPoint(pos);
                             // The remembered carrier is used only while the player stays within 30
                             // m of it, measured in its local space.
                             if (r.sqrMagnitude < 30 * 30)
                             {
-                                peer = s_stickPar; rpos = r;
-                                ryaw = (Quaternion.Inverse(abl.transform.rotation) * pl.transform.rotation).eulerAngles.y;
+                                par = s_stickPar; rpos = r;
+                                ryaw = (Quaternion.Inverse(carrier.transform.rotation) * pl.transform.rotation).eulerAngles.y;
                             }
                         }
                     }
                 }
                 catch { }
             }
-            if (!peer.IsNone()) flg |= 32;
+            if (!par.IsNone()) flg |= 32;
 
             // nur senden, wenn die Hochrechnung merklich daneben laege oder sich etwas geaendert hat, sonst spaetestens nach einer Sekunde
             float dt = now - s_upTime;
@@ -516,12 +516,12 @@ namespace MelteVan
                         Mathf.Abs(Mathf.DeltaAngle(yaw, s_upYaw)) > 3f ||
                         Mathf.Abs(fwd - s_upFwd) > 0.3f || Mathf.Abs(side - s_upSide) > 0.3f ||
                         (posH - pred).sqrMagnitude > 0.01f || // 10 cm daneben
-                        Mathf.Abs(pos.y - s_upPos.y) > 0.35f || peer != s_upPar ||
-                        (!peer.IsNone() && ((rpos - s_upRel).sqrMagnitude > 0.0025f || Mathf.Abs(Mathf.DeltaAngle(ryaw, s_upRelYaw)) > 5f));
+                        Mathf.Abs(pos.y - s_upPos.y) > 0.35f || par != s_upPar ||
+                        (!par.IsNone() && ((rpos - s_upRel).sqrMagnitude > 0.0025f || Mathf.Abs(Mathf.DeltaAngle(ryaw, s_upRelYaw)) > 5f));
             if (!need) { UpSkipped++; return; }
             // The reference values change only when sending, so small drifts accumulate until they
             // cross a threshold.
-            s_upPar = peer; s_upRel = rpos; s_upRelYaw = ryaw;
+            s_upPar = par; s_upRel = rpos; s_upRelYaw = ryaw;
             s_upTime = now; s_upPos = pos; s_upVel = vel; s_upYaw = yaw; s_upFwd = fwd; s_upSide = side; s_upFlags = flg; s_upHp = hp;
             s_up.Clear();
             // The write order forms the upload format the server reads; the relative trio follows
@@ -536,9 +536,9 @@ namespace MelteVan
             s_up.Write(vel.z);
             s_up.Write(hp);
             s_up.Write(RealFps());
-            if (!peer.IsNone())
+            if (!par.IsNone())
             {
-                s_up.Write(peer);
+                s_up.Write(par);
                 s_up.Write(rpos);
                 s_up.Write(ryaw);
             }
@@ -1139,8 +1139,8 @@ namespace MelteVan
 
                 // Ground following applies only when enabled, on ground, ground known and height
                 // within 1.2 m of expected (3.44 m higher when mounted).
-                bool see = CrowdGround.Enabled && (Flags & 1) != 0 && !float.IsNaN(G0) && Mathf.Abs(Pos.y - G0 - (Mounted ? 3.44f : 0f)) <= 1.2f;
-                OffP = see ? Pos.y - G0 : float.NaN;
+                bool followGround = CrowdGround.Enabled && (Flags & 1) != 0 && !float.IsNaN(G0) && Mathf.Abs(Pos.y - G0 - (Mounted ? 3.44f : 0f)) <= 1.2f;
+                OffP = followGround ? Pos.y - G0 : float.NaN;
                 float dx = Pos.x - cur.x, dz = Pos.z - cur.z;
                 float dist = Mathf.Sqrt(dx * dx + dz * dz);
                 // A cut happens when not fresh or the new point lies over 30 m horizontally or 12
@@ -1157,7 +1157,7 @@ namespace MelteVan
                 A = cur;
                 B = To;
                 OffA = float.NaN;
-                if (see && CrowdGround.Height(cur.x, cur.z, out float ga))
+                if (followGround && CrowdGround.Height(cur.x, cur.z, out float ga))
                 {
                     float ha = cur.y - ga;
                     // The start offset is kept only if within 1.5 m of the target's, else the
@@ -1186,9 +1186,9 @@ namespace MelteVan
                     w = Mathf.Clamp(w, Delay, 3f);
                     TA = To + w;
                     // The end point is the target extrapolated to TA, lifted to the ground plus
-                    // OffP when seen.
+                    // OffP when ground following applies.
                     PA = Pos + Vel * (TA - now); PA.y = Pos.y;
-                    if (see && CrowdGround.Height(PA.x, PA.z, out float gb)) PA.y = gb + OffP;
+                    if (followGround && CrowdGround.Height(PA.x, PA.z, out float gb)) PA.y = gb + OffP;
                     CrowdNetClient.StLate++;
                 }
                 float lx = PA.x - A.x, lz = PA.z - A.z;

@@ -447,12 +447,12 @@ namespace MelteVan {
                 string name = pe.Length > 1 ? pe[1] : k;
                 int v; mat.TryGetValue(name, out v); mat[name] = v + 1;
             }
-            var first = new List<KeyValuePair<string, int>>(lm); first.Sort((a, b) => b.Value.CompareTo(a.Value));
-            var second = new List<KeyValuePair<string, int>>(mat); second.Sort((a, b) => b.Value.CompareTo(a.Value));
+            var byPart = new List<KeyValuePair<string, int>>(lm); byPart.Sort((a, b) => b.Value.CompareTo(a.Value));
+            var byMatName = new List<KeyValuePair<string, int>>(mat); byMatName.Sort((a, b) => b.Value.CompareTo(a.Value));
             var s = new System.Text.StringBuilder("Looks je Teil: ");
-            for (int i = 0; i < Math.Min(12, first.Count); i++) s.Append(first[i].Key).Append('=').Append(first[i].Value).Append(' ');
+            for (int i = 0; i < Math.Min(12, byPart.Count); i++) s.Append(byPart[i].Key).Append('=').Append(byPart[i].Value).Append(' ');
             s.Append("| Materialien je Name: ");
-            for (int i = 0; i < Math.Min(12, second.Count); i++) s.Append(second[i].Key).Append('=').Append(second[i].Value).Append(' ');
+            for (int i = 0; i < Math.Min(12, byMatName.Count); i++) s.Append(byMatName[i].Key).Append('=').Append(byMatName[i].Value).Append(' ');
             return s.ToString();
         }
         // Ein Look ist das gebackene Kleidungsteil mit seinen Materialien; gleicher Look = gleiches Kleidungsteil UND Materialien
@@ -598,11 +598,11 @@ namespace MelteVan {
                 Clips.Add(c);
                 // Ready or queued parts get a job for the new clip. Parts queued later pick it up
                 // from GetPart's loop over Clips.Count, and failed parts are skipped.
-                foreach (Part p2 in m_parts.Values)
+                foreach (Part part in m_parts.Values)
                 {
-                    if (p2.Failed) continue;
-                    if (p2.Ready || p2.Queued)
-                        m_queue.Enqueue(new KeyValuePair<Part, int>(p2, addedAt));
+                    if (part.Failed) continue;
+                    if (part.Ready || part.Queued)
+                        m_queue.Enqueue(new KeyValuePair<Part, int>(part, addedAt));
                 }
                 // Set only after the clip and its jobs exist; after a throw it stays -1, and
                 // m_rideTried prevents another attempt.
@@ -656,11 +656,11 @@ namespace MelteVan {
                 int ci = Clips.Count;
                 Clips.Add(clip);
                 m_actions[name] = ci;
-                foreach (Part p2 in m_parts.Values)
+                foreach (Part part in m_parts.Values)
                 {
-                    if (p2.Failed) continue;
-                    if (p2.Ready || p2.Queued)
-                        m_queue.Enqueue(new KeyValuePair<Part, int>(p2, ci));
+                    if (part.Failed) continue;
+                    if (part.Ready || part.Queued)
+                        m_queue.Enqueue(new KeyValuePair<Part, int>(part, ci));
                 }
                 CrowdPlugin.Log.LogInfo("Impostor: neue Bewegung aufgenommen: " + name);
                 return ci;
@@ -721,12 +721,12 @@ namespace MelteVan {
                     if (m_bakeFrame >= c.N)
                     {
                         m_baking.Done[m_bakeClip] = true;
-                        bool allDone2 = true;
+                        bool walkDone = true;
                         // Ready requires every walking clip to be Done. For example, finishing
                         // clip 3 while clips 0 to 2 are done makes the part Ready and counts it in
                         // m_ready exactly once.
-                        for (int cj = 0; cj < Loco; cj++) if (cj >= m_baking.Done.Count || !m_baking.Done[cj]) allDone2 = false;
-                        if (allDone2 && !m_baking.Ready) { m_baking.Ready = true; m_ready++; }
+                        for (int cj = 0; cj < Loco; cj++) if (cj >= m_baking.Done.Count || !m_baking.Done[cj]) walkDone = false;
+                        if (walkDone && !m_baking.Ready) { m_baking.Ready = true; m_ready++; }
                         m_baking = null;
                     }
                 }
@@ -893,10 +893,9 @@ namespace MelteVan {
                     });
                     continue;
                 }
-                var smr = r as SkinnedMeshRenderer;
-                if (smr != null)
+                if (sk != null)
                 {
-                    Part p = GetPart(smr);
+                    Part p = GetPart(sk);
                     if (p == null || p.Failed) continue;
                     // An unready part is left out and marks the whole result as incomplete.
                     if (!p.Ready) { allDone = false; continue; }
@@ -977,9 +976,8 @@ namespace MelteVan {
                 if (!m_matCache.TryGetValue(sig, out shared))
                 {
                     // Works on a copy, so the game's own material is left unchanged.
-                    var m = new Material(mat);
-                    m.name = mat.name + "_imp";
-                    shared = m;
+                    shared = new Material(mat);
+                    shared.name = mat.name + "_imp";
                     if (drape.HasValue && shared.HasProperty(s_skinColor))
                         shared.SetColor(s_skinColor, drape.Value);
                     shared.enableInstancing = true;
@@ -1183,9 +1181,9 @@ namespace MelteVan {
             // and 16 frames, (int)164.8 = 164; an odd ID adds 8, giving 172 % 16 = frame 12.
             if (SyncDist > 0f && st.Dist > SyncDist && clip < Loco && Clips[clip].N >= 4)
             {
-                Clip last = Clips[clip];
+                Clip cl = Clips[clip];
                 int stagger = ((int)st.Id.ID) & 1;
-                frame = ((int)(m_syncTime / last.Length * last.N) + stagger * (last.N / 2)) % last.N;
+                frame = ((int)(m_syncTime / cl.Length * cl.N) + stagger * (cl.N / 2)) % cl.N;
             }
             else if (QuantNear > 0f && st.Dist > QuantNear && Clips[clip].N >= 8)
             {
@@ -1271,16 +1269,16 @@ namespace MelteVan {
             {
                 if (!st.ImpVisible) continue;
                 DrawnPlayers++;
-                var mats = st.MatBuf;
-                var arrs = st.BatchBuf;
-                for (int i = 0; i < arrs.Count; i++)
+                var matrices = st.MatBuf;
+                var batches = st.BatchBuf;
+                for (int i = 0; i < batches.Count; i++)
                 {
-                    Batch b = arrs[i];
+                    Batch b = batches[i];
                     // A batch's first matrix this frame registers it in m_active.
                     if (b.M.Count == 0) m_active.Add(b);
-                    b.M.Add(mats[i]);
+                    b.M.Add(matrices[i]);
                 }
-                Instances += arrs.Count;
+                Instances += batches.Count;
             }
             DrawBatches();
             SwDraw.Stop();
@@ -1348,7 +1346,7 @@ namespace MelteVan {
             DrawnPlayers = 0; DrawCalls = 0; Instances = 0;
             GeometryUtility.CalculateFrustumPlanes(cam, m_planes);
             float dt = Time.deltaTime;
-            foreach (Batch zz in m_active) zz.M.Clear();
+            foreach (Batch b in m_active) b.M.Clear();
             m_active.Clear();
             for (int si = 0; si < list.Count; si++)
             {
