@@ -76,7 +76,7 @@ namespace MelteVan
         /// <summary>
         /// The player and HUD state saved by Toggle and restored by Off.
         /// </summary>
-        private static bool s_hadGod, s_hadGhost, s_hadFly, s_hadHud, s_hadClean;
+        private static bool s_hadGod, s_hadGhost, s_hadFly, s_hadHudHidden, s_hadClean;
         /// <summary>
         /// Fade values run from 0 (clear) to 1 (black), and s_fade moves toward s_fadeTarget.
         /// </summary>
@@ -124,7 +124,7 @@ namespace MelteVan
             if (!p.IsDebugFlying()) p.ToggleDebugFly(); // Gravitation aus, liegt still
             try
             {
-                s_hadHud = Hud.instance != null && Hud.instance.m_userHidden;
+                s_hadHudHidden = Hud.instance != null && Hud.instance.m_userHidden;
                 if (Hud.instance != null) Hud.instance.m_userHidden = true;
             }
             catch { }
@@ -164,7 +164,7 @@ namespace MelteVan
                 p.SetGhostMode(s_hadGhost);
                 if (p.IsDebugFlying() != s_hadFly) p.ToggleDebugFly();
             }
-            try { if (Hud.instance != null) Hud.instance.m_userHidden = s_hadHud; }
+            try { if (Hud.instance != null) Hud.instance.m_userHidden = s_hadHudHidden; }
             catch { }
             CrowdDirector.Clean = s_hadClean;
             s_fade = 0f;

@@ -203,8 +203,8 @@ namespace MelteVan
         /// des Objekts uebernommen.</summary>
         static int Junk(Vector3 center, float radius)
         {
-            var z = ZDOMan.instance; var zns = ZNetScene.instance;
-            if (z == null || zns == null) return 0;
+            var zm = ZDOMan.instance; var zns = ZNetScene.instance;
+            if (zm == null || zns == null) return 0;
             // Zones of the square around the circle: the corners center minus and plus radius give
             // the lowest and highest zone indices, and every zone between them is scanned.
             Vector2s c0 = ZoneSystem.GetZone(center - new Vector3(radius, 0, radius));
@@ -218,7 +218,7 @@ namespace MelteVan
             {
                 // The list is reused per zone, so it must be emptied before each fill.
                 list.Clear();
-                z.FindSectorObjects(new Vector2s(cx, cz), new SimulationDistance(0, 0, false), list, null);
+                zm.FindSectorObjects(new Vector2s(cx, cz), new SimulationDistance(0, 0, false), list, null);
                 foreach (var o in list)
                 {
                     // Only objects whose creator id CrowdScenes reports as a bot and whose prefab
@@ -238,7 +238,7 @@ namespace MelteVan
                         // skipped.
                         var nv = zns.FindInstance(o);
                         if (nv != null) { nv.ClaimOwnership(); zns.Destroy(nv.gameObject); }
-                        else { o.SetOwner(sess); z.DestroyZDO(o); }
+                        else { o.SetOwner(sess); zm.DestroyZDO(o); }
                         n++;
                     }
                     catch { }
@@ -393,13 +393,13 @@ namespace MelteVan
                 }
                 case "pan":
                 {
-                    float x = A(1), z = A(2), h = A(3), y0 = A(4), y1 = A(5), pitch = A(6);
+                    float x = A(1), z = A(2), h = A(3), yaw0 = A(4), yaw1 = A(5), pitch = A(6);
                     float gy = H(x, z);
                     return (u, dt) =>
                     {
                         CamPos = new Vector3(x, gy + h, z);
                         // Position is fixed; only yaw eases, pitch stays constant.
-                        CamRot = Quaternion.Euler(pitch, Mathf.Lerp(y0, y1, Smooth(u)), 0);
+                        CamRot = Quaternion.Euler(pitch, Mathf.Lerp(yaw0, yaw1, Smooth(u)), 0);
                         return true;
                     };
                 }
@@ -590,9 +590,9 @@ namespace MelteVan
             while (true)
             {
                 var fr = new Frame(); fr.cap = st;
-                float u = Time.realtimeSinceStartup - start;
-                if (u >= dur) break;
-                fn(u / dur, Time.unscaledDeltaTime);
+                float elapsed = Time.realtimeSinceStartup - start;
+                if (elapsed >= dur) break;
+                fn(elapsed / dur, Time.unscaledDeltaTime);
                 yield return new WaitForEndOfFrame();
                 float now = Time.realtimeSinceStartup;
                 worst = Mathf.Max(worst, now - lastRt); lastRt = now;
@@ -618,11 +618,11 @@ namespace MelteVan
             }
             while (m_capPending > 0) yield return null; // letzte Bilder abwarten
             FreeRt();
-            float dt = Time.realtimeSinceStartup - start;
+            float took = Time.realtimeSinceStartup - start;
             // next is the number of output frames, n the number of captures actually requested.
             string summary = string.Format(CultureInfo.InvariantCulture,
                 "{0} Bilder ({1} echte), {2}x{3}, Spiel-FPS {4:0.0}, laengstes Bild {5:0} ms, Spieler in der Naehe {6}",
-                next, n, st.w, st.h, frames / Mathf.Max(0.01f, dt), worst * 1000f, Player.GetAllPlayers().Count);
+                next, n, st.w, st.h, frames / Mathf.Max(0.01f, took), worst * 1000f, Player.GetAllPlayers().Count);
             Log("Aufnahme " + name + ": " + summary);
             // The .done file is written last, after all images, and holds the summary and the
             // clock time.

@@ -76,23 +76,23 @@ namespace MelteVan
                 return -999f;
             }
             // The line-of-sight origin sits 1.8 above the centre's ground.
-            float flat = hc + 1.8f;
+            float eye = hc + 1.8f;
             int clear = 0, all = 0;
             // Sight test over 21 target points from 30 to 230 along f, 10 apart. Each target is 1
             // above its ground and is visible when no 10 m sample before it reaches within 0.3 of
-            // the straight line. Example: flat 51.8, need 61 at rr 100; the sample at 50 has line
+            // the straight line. Example: eye 51.8, need 61 at rr 100; the sample at 50 has line
             // height 56.4, so ground above 56.1 blocks it.
             for (float rr = 30f; rr <= 230f; rr += 10f)
             {
-                Vector3 ring = at + f * rr;
-                float need = H(ring.x, ring.z) + 1f;
+                Vector3 target = at + f * rr;
+                float need = H(target.x, target.z) + 1f;
                 bool ok = true;
                 // Stops short of rr - 5, so the target point is never tested against its own line;
                 // for rr 30 the samples are 10 and 20.
                 for (float rr2 = 10f; rr2 < rr - 5f; rr2 += 10f)
                 {
                     Vector3 mid = at + f * rr2;
-                    float midNeed = flat + (need - flat) * (rr2 / rr);
+                    float midNeed = eye + (need - eye) * (rr2 / rr);
                     if (H(mid.x, mid.z) > midNeed - 0.3f) { ok = false; break; }
                 }
                 all++;
@@ -223,22 +223,22 @@ namespace MelteVan
                     if (d >= best) continue;
                     Vector3 p = start + new Vector3(dx, 0f, dz);
                     if (H(p.x, p.z) > 25f) continue;     // Stelle muss im Wasser selbst liegen
-                    bool island = true;
+                    bool allWater = true;
                     // Twelve directions k * 0.5236 rad apart, about 30 degrees. Each is sampled at
                     // full and at half radius, and any sample above 26.5 rejects the point.
-                    for (int k = 0; k < 12 && island; k++)
+                    for (int k = 0; k < 12 && allWater; k++)
                     {
                         float a = k * 0.5236f;
                         if (H(p.x + Mathf.Cos(a) * radius, p.z + Mathf.Sin(a) * radius) > 26.5f)
                         {
-                            island = false;
+                            allWater = false;
                         }
                         else if (H(p.x + Mathf.Cos(a) * radius * 0.5f, p.z + Mathf.Sin(a) * radius * 0.5f) > 26.5f)
                         {
-                            island = false;
+                            allWater = false;
                         }
                     }
-                    if (!island) continue;
+                    if (!allWater) continue;
                     best = d;
                     pos = p;
                 }
@@ -333,18 +333,18 @@ namespace MelteVan
                         }
                         inXZ++;
                         // Holzwand eines fremden Erbauers wird mit geraeumt, sonst nur Raeumbares
-                        long creator0 = z.GetLong(ZDOVars.s_creator, 0L);
+                        long creator = z.GetLong(ZDOVars.s_creator, 0L);
                         // The wall passes only when its creator is set and differs from the local
                         // player. Everything else must be Clearable, so pieces, characters and
                         // containers are skipped.
-                        if (!(z.GetPrefab() == s_botWall && creator0 != 0L && creator0 != myUser) && !Clearable(z.GetPrefab()))
+                        if (!(z.GetPrefab() == s_botWall && creator != 0L && creator != myUser) && !Clearable(z.GetPrefab()))
                         {
                             // Collects at most 400 distinct names; the log later prints only names
                             // seen twice or more.
                             if (Debug && rest.Count < 400)
                             {
-                                GameObject pf0 = net.GetPrefab(z.GetPrefab());
-                                string rn = pf0 != null ? pf0.name : z.GetPrefab().ToString();
+                                GameObject pf = net.GetPrefab(z.GetPrefab());
+                                string rn = pf != null ? pf.name : z.GetPrefab().ToString();
                                 int n;
                                 rest.TryGetValue(rn, out n);
                                 rest[rn] = n + 1;
@@ -709,14 +709,14 @@ namespace MelteVan
             int gen = CrowdPlay.TestGen;
             // A fixed seed gives the same sequence of delays and targets on every run with the
             // same counts.
-            System.Random rng0 = new System.Random(11);
+            System.Random rng = new System.Random(11);
             float t0 = Time.unscaledTime;
             float nextPush = 0f, nextFuel = 0f, nextInfo = t0 + 20f;
             float[] nextShot = new float[catL.Count];
             for (int i = 0; i < nextShot.Length; i++)
             {
                 // Each catapult's first shot falls somewhere in t0 to t0 + shotEvery.
-                nextShot[i] = t0 + (float)rng0.NextDouble() * shotEvery;   // Salvenstart je Katapult versetzt
+                nextShot[i] = t0 + (float)rng.NextDouble() * shotEvery;   // Salvenstart je Katapult versetzt
             }
             // Unscaled time keeps the duration independent of the time scale.
             while (Time.unscaledTime - t0 < seconds && gen == CrowdPlay.TestGen)
@@ -747,13 +747,13 @@ namespace MelteVan
                     // speed change toward the centre. Rams within 2 m of it, where sqrMagnitude <
                     // 4, are left alone.
                     nextPush = now + 1f;
-                    foreach (GameObject ram2 in ramL)
+                    foreach (GameObject ram in ramL)
                     {
-                        if (ram2 == null) continue;
-                        Rigidbody rb = ram2.GetComponent<Rigidbody>();
-                        ZNetView nz = ram2.GetComponent<ZNetView>();
+                        if (ram == null) continue;
+                        Rigidbody rb = ram.GetComponent<Rigidbody>();
+                        ZNetView nz = ram.GetComponent<ZNetView>();
                         if (rb == null || nz == null || !nz.IsOwner()) continue;
-                        Vector3 toc = center - ram2.transform.position;
+                        Vector3 toc = center - ram.transform.position;
                         toc.y = 0f;
                         if (toc.sqrMagnitude < 4f) continue;
                         rb.WakeUp();
@@ -766,7 +766,7 @@ namespace MelteVan
                     if (now < nextShot[i]) continue;
                     // Rescheduled before any check, so a missing or unowned catapult still waits
                     // its turn. The next delay is 0.7 to 1.3 times shotEvery, 7 to 13 s for 10.
-                    nextShot[i] = now + shotEvery * (0.7f + 0.6f * (float)rng0.NextDouble());
+                    nextShot[i] = now + shotEvery * (0.7f + 0.6f * (float)rng.NextDouble());
                     GameObject cg = catL[i];
                     if (cg == null) continue;
                     Catapult cat = cg.GetComponent<Catapult>();
@@ -777,7 +777,7 @@ namespace MelteVan
                         Vector3 origin = cat.m_shootPoint != null ? cat.m_shootPoint.position : cg.transform.position + Vector3.up * 4f;
                         // Target lies in a square within plus or minus 0.7 * half of the centre on
                         // each axis, plus or minus 14 for half 20, and 3 above ground.
-                        Vector3 target = center + new Vector3(((float)rng0.NextDouble() - 0.5f) * half * 1.4f, 0f, ((float)rng0.NextDouble() - 0.5f) * half * 1.4f);
+                        Vector3 target = center + new Vector3(((float)rng.NextDouble() - 0.5f) * half * 1.4f, 0f, ((float)rng.NextDouble() - 0.5f) * half * 1.4f);
                         target.y = WorldGenerator.instance.GetHeight(target.x, target.z) + 3f;
                         Projectile proj = Object.Instantiate(cat.m_projectile, origin, Quaternion.identity);
                         // Uses the projectile's own gravity unless it is 0.1 or less.
