@@ -81,7 +81,7 @@ namespace MelteVan
         /// <summary>
         /// Used only by SpotScore as the assumed platform height under the eyes when rating a spot.
         /// </summary>
-        private const float CamHgt = 4f;
+        private const float PlatformHgt = 4f;
         private float m_pitch = 6f; // camera pitch, from -crowd_pitch
         /// <summary>
         /// Once m_hasHover is set, Update pins the player body to this point every frame. It is
@@ -182,7 +182,7 @@ namespace MelteVan
             // are sent, and WaitBots can then only end on its timeout unless players arrive by
             // other means.
             m_control = Arg("-crowd_control", "");
-            m_outDir = Arg("-crowd_out", Path.Combine(Paths(), "results"));
+            m_outDir = Arg("-crowd_out", Path.Combine(DefaultOutRoot(), "results"));
             m_quit = Arg("-crowd_quit", "1") != "0";
             m_runId = DateTime.Now.ToString("yyyyMMdd_HHmmss");
             Directory.CreateDirectory(m_outDir);
@@ -208,7 +208,7 @@ namespace MelteVan
         /// <summary>
         /// Default results root under the user profile folder, used only when -crowd_out is absent.
         /// </summary>
-        private static string Paths() =>
+        private static string DefaultOutRoot() =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "source", "repos", "ValheimScale");
 
         private void Log(string s) => CrowdPlugin.Log.LogInfo("Bench: " + s);
@@ -242,8 +242,7 @@ namespace MelteVan
             {
                 try
                 {
-                    var r = ProfilerRecorder.StartNew(w.cat, w.name, 1, ProfilerRecorderOptions.Default);
-                    m_rec[w.name] = r;
+                    m_rec[w.name] = ProfilerRecorder.StartNew(w.cat, w.name, 1, ProfilerRecorderOptions.Default);
                 }
                 catch (Exception e) { Log("Recorder " + w.name + ": " + e.Message); }
             }
@@ -721,10 +720,10 @@ namespace MelteVan
             var fwd = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
             var side = new Vector3(fwd.z, 0f, -fwd.x);
             // Camera height is terrain plus the platform height plus 1.6 m.
-            float camY = H(at.x, at.z) + CamHgt + 1.6f; // platform height + eye height
+            float camY = H(at.x, at.z) + PlatformHgt + 1.6f; // platform height + eye height
             // The test expression equals the terrain height, so spots on ground below 33 are
             // rejected with -999.
-            if (camY - CamHgt - 1.6f < 33f) return -999f;
+            if (camY - PlatformHgt - 1.6f < 33f) return -999f;
 
             // Points run every 10 m from 40 to 300 m: 27 targets, of which 17 (40 to 200 m) count
             // as near and 10 as far.
@@ -870,11 +869,11 @@ namespace MelteVan
             // idx is the number of frame numbers covered; captured is the number of images
             // actually taken.
             Log("Fluessige Aufnahme: " + idx + " Bilder (" + captured + " echte), " + w + "x" + h);
-            var sw = new System.Text.StringBuilder("  nach Aufnahme: Schweif-Spruenge " + CrowdLod.TrailJumps
+            var jumps = new System.Text.StringBuilder("  nach Aufnahme: Schweif-Spruenge " + CrowdLod.TrailJumps
                 + " (Anprobe " + CrowdLod.TrailJumpsProbe + ", eigene " + CrowdLod.TrailJumpsLocal
                 + ", aktiv " + CrowdLod.TrailInstances + "), Lox-Sync aus " + CrowdMounts.SyncOff + ":");
-            foreach (var kv in CrowdLod.TrailJumpRoots) sw.Append(' ').Append(kv.Key).Append('=').Append(kv.Value);
-            Log(sw.ToString());
+            foreach (var kv in CrowdLod.TrailJumpRoots) jumps.Append(' ').Append(kv.Key).Append('=').Append(kv.Value);
+            Log(jumps.ToString());
         }
 
         // --- Sequence -------------------------------------------------
@@ -954,7 +953,7 @@ namespace MelteVan
             ImpostorSystem.I.SwBake.Reset();
             Prof.Reset();
             m_heavyStart = CrowdLod.I.HeavyRefreshes;
-            m_swStart = CrowdLod.I.ImpSwitches;
+            m_impSwitchStart = CrowdLod.I.ImpSwitches;
             m_relStart = CrowdLod.I.Released;
             PhaseTimer.Slow.Clear();
             PhaseTimer.CaptureSlow = true;
@@ -983,7 +982,7 @@ namespace MelteVan
         private long m_netInStart;
         private float m_measureStart;
         private long m_rcStart, m_crStart, m_cbStart;
-        private long m_heavyStart, m_swStart, m_relStart;
+        private long m_heavyStart, m_impSwitchStart, m_relStart;
 
         /// <summary>
         /// Records one frame: unscaled delta in ms (16.7 at 60 fps), one-second timeline rows, heap
@@ -1000,13 +999,13 @@ namespace MelteVan
             if (now - m_secStart >= 1f)
             {
                 // Distance of the nearest player state; 9999 when there are none.
-                float nextLook = 9999f;
-                foreach (var s in CrowdLod.I.States) if (s.Dist < nextLook) nextLook = s.Dist;
+                float nearestDist = 9999f;
+                foreach (var s in CrowdLod.I.States) if (s.Dist < nearestDist) nearestDist = s.Dist;
                 var cl = CrowdLod.I;
                 m_timeline.Add("t=" + (now - m_measureStart).ToString("0") + " fps=" + (m_secFrames / (now - m_secStart)).ToString("0")
                     + " max=" + m_secMax.ToString("0") + " spieler=" + cl.Remote + " objekte=" + cl.InstCount + " geister=" + cl.GhostCount
                     + " imp=" + cl.ImpCount + " looks=" + cl.LooksBuilt + "/" + cl.LookAttempts + " to=" + cl.LookTimeouts + " zeichenbar=" + cl.GhostsDrawable + " hashes=" + cl.GhostHashes
-                    + " abgebaut=" + cl.Released + " naechster=" + nextLook.ToString("0") + "m");
+                    + " abgebaut=" + cl.Released + " naechster=" + nearestDist.ToString("0") + "m");
                 m_secStart = now;
                 m_secFrames = 0;
                 m_secMax = 0;
@@ -1157,7 +1156,7 @@ namespace MelteVan
                 Add("prof_" + Prof.Names[i] + "_max", Prof.MaxMs(i));
             }
             Add("heavy_refresh_s", (CrowdLod.I.HeavyRefreshes - m_heavyStart) / Math.Max(0.001, secs));
-            Add("imp_switch_s", (CrowdLod.I.ImpSwitches - m_swStart) / Math.Max(0.001, secs));
+            Add("imp_switch_s", (CrowdLod.I.ImpSwitches - m_impSwitchStart) / Math.Max(0.001, secs));
             Add("released_s", (CrowdLod.I.Released - m_relStart) / Math.Max(0.001, secs));
             Add("frame_max", m_frameMs.Count > 0 ? m_frameMs.Max() : 0);
             // 25 ms and 33.4 ms correspond to about 40 and 30 frames per second.
@@ -1218,9 +1217,9 @@ namespace MelteVan
                 + "), Schweif-Spruenge geleert " + CrowdLod.TrailJumps + " (Anprobe " + CrowdLod.TrailJumpsProbe
                 + ", eigene " + CrowdLod.TrailJumpsLocal + ", Schweife aktiv " + CrowdLod.TrailInstances + ")");
             {
-                var sw = new StringBuilder("  Schweif-Spruenge nach Objekt:");
-                foreach (var kv in CrowdLod.TrailJumpRoots) sw.Append(' ').Append(kv.Key).Append('=').Append(kv.Value);
-                Log(sw.ToString());
+                var jumps = new StringBuilder("  Schweif-Spruenge nach Objekt:");
+                foreach (var kv in CrowdLod.TrailJumpRoots) jumps.Append(' ').Append(kv.Key).Append('=').Append(kv.Value);
+                Log(jumps.ToString());
             }
             // Screenshots are only taken for "vanilla", names starting with "lod", and "hidden".
             // The capture is written at the end of the frame.
