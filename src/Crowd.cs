@@ -156,7 +156,7 @@ namespace MelteVan
         /// <summary>
         /// Stable hash of the name, compared against each ZDO's prefab hash.
         /// </summary>
-        private static readonly int s_player = StringExtensionMethods.GetStableHashCode("Player");
+        private static readonly int s_playerHash = StringExtensionMethods.GetStableHashCode("Player");
         private static readonly List<ZDO> s_tmp = new List<ZDO>();
         public static int Skipped;
 
@@ -174,7 +174,7 @@ namespace MelteVan
             {
                 // Locally owned player ZDOs are still checked; only remote ones are counted in
                 // Skipped and ignored.
-                if (zdo.GetPrefab() == s_player && !zdo.IsOwner()) { Skipped++; continue; }
+                if (zdo.GetPrefab() == s_playerHash && !zdo.IsOwner()) { Skipped++; continue; }
                 if (!__instance.IsPrefabZDOValid(zdo)) continue;
                 // A single valid ZDO without a local instance makes the area not ready, while an
                 // empty object list yields ready.

@@ -168,7 +168,7 @@ namespace MelteVan
                     {
                         // Drops is recounted from zero on each scan, counting drops within 120
                         // units.
-                        var drops = s_drops();
+                        var drops = AllDrops();
                         Drops = 0;
                         foreach (ItemDrop d in drops)
                             if (d != null && (d.transform.position - center).sqrMagnitude < 120f * 120f) Drops++;
@@ -187,7 +187,7 @@ namespace MelteVan
             typeof(ItemDrop).GetField("s_instances",
                 System.Reflection.BindingFlags.Static |
                 System.Reflection.BindingFlags.NonPublic);
-        private static List<ItemDrop> s_drops()
+        private static List<ItemDrop> AllDrops()
         {
             // Reads the static field by reflection and gives an empty list if the field is absent
             // or not a List<ItemDrop>.

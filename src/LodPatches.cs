@@ -331,7 +331,7 @@ namespace MelteVan
             Vector3 me = pl.transform.position;
             // Sorts nearest first by squared distance, which gives the same order as true
             // distance. Example: 55 players with cap 40 drops the 15 farthest.
-            playerList.Sort((a, b) => { Vector3 d = a.m_position - me; float da = d.sqrMagnitude; return da.CompareTo((b.m_position - me).sqrMagnitude); });
+            playerList.Sort((a, b) => (a.m_position - me).sqrMagnitude.CompareTo((b.m_position - me).sqrMagnitude));
             playerList.RemoveRange(cap, playerList.Count - cap);
         }
     }

@@ -107,7 +107,7 @@ namespace MelteVan
         /// </summary>
         public static int NearPlayers(Vector3 pos, float r)
         {
-            int slots = Player.GetPlayersInRangeXZ(pos, r);
+            int loaded = Player.GetPlayersInRangeXZ(pos, r);
             int near = 0;
             float r2 = r * r;
             float now = Time.time;
@@ -127,7 +127,7 @@ namespace MelteVan
             }
             // The maximum is taken rather than the sum because both counts can include the same
             // people.
-            return Mathf.Max(slots, near);
+            return Mathf.Max(loaded, near);
         }
 
         // Ersetzt den Aufruf von GetNrOfPlayers in der Drop-Berechnung: dort

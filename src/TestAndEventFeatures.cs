@@ -162,11 +162,11 @@ static class TrailMeshFix
   {
     try
     {
-      UnityEngine.Mesh g = f_mesh(__instance);
-      if(g == null) return;
+      UnityEngine.Mesh mesh = f_mesh(__instance);
+      if(mesh == null) return;
       // s_owner and s_mesh are parallel lists: index i in both refers to the same owner and its
       // mesh.
-      s_owner.Add(__instance); s_mesh.Add(g);
+      s_owner.Add(__instance); s_mesh.Add(mesh);
       Tracked++;
     }
     catch {}
@@ -478,7 +478,7 @@ public class Announcer : MonoBehaviour
   static AudioClip s_chime, s_chimeDown;
   public static int Shown;
   public static int ConnCount;
-  GUIStyle m_title, m_text, m_shadowT, m_shadowX;
+  GUIStyle m_title, m_text, m_titleShadow, m_textShadow;
   public static void Show(string title, string text, float secs, bool chime)
   {
     s_title = title ?? ""; s_text = text ?? "";
@@ -575,12 +575,12 @@ public class Announcer : MonoBehaviour
     {
       m_title = new GUIStyle(GUI.skin.label) {fontSize = 44, fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleCenter};
       m_title.normal.textColor = new Color(1f, 0.85f, 0.45f);
-      m_shadowT = new GUIStyle(m_title);
-      m_shadowT.normal.textColor = new Color(0f, 0f, 0f, 0.8f);
+      m_titleShadow = new GUIStyle(m_title);
+      m_titleShadow.normal.textColor = new Color(0f, 0f, 0f, 0.8f);
       m_text = new GUIStyle(GUI.skin.label) {fontSize = 26, alignment = TextAnchor.UpperCenter, wordWrap = true};
       m_text.normal.textColor = Color.white;
-      m_shadowX = new GUIStyle(m_text);
-      m_shadowX.normal.textColor = new Color(0f, 0f, 0f, 0.8f);
+      m_textShadow = new GUIStyle(m_text);
+      m_textShadow.normal.textColor = new Color(0f, 0f, 0f, 0.8f);
     }
     string t = s_title, tx = s_text;
     float a = 1f;
@@ -592,11 +592,11 @@ public class Announcer : MonoBehaviour
     GUI.color = new Color(1f, 1f, 1f, a);
     float w = Screen.width, y = Screen.height*0.16f;
     // The shadow is drawn first, 3 pixels down and right, so the coloured title lies on top of it.
-    GUI.Label(new Rect(3, y+3, w, 60), t, m_shadowT);
+    GUI.Label(new Rect(3, y+3, w, 60), t, m_titleShadow);
     GUI.Label(new Rect(0, y, w, 60), t, m_title);
     if(!string.IsNullOrEmpty(tx))
     {
-      GUI.Label(new Rect(w*0.15f+2, y+64, w*0.7f, 120), tx, m_shadowX);
+      GUI.Label(new Rect(w*0.15f+2, y+64, w*0.7f, 120), tx, m_textShadow);
       GUI.Label(new Rect(w*0.15f, y+62, w*0.7f, 120), tx, m_text);
     }
     // Restores the previous GUI color so other OnGUI drawing isn't faded.

@@ -217,7 +217,6 @@ namespace MelteVan
         {
             float now = Time.unscaledTime;
 
-            var player = Player.m_localPlayer;
             // on requires the server to enable voice and the event channel to be connected;
             // enabled is the local config switch.
             bool on = EventCfg.Voice && EventNet.Connected;

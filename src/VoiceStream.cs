@@ -190,10 +190,10 @@ namespace MelteVan
             // only the target amount remains, and older queued audio is skipped.
             if (m_started && m_written - m_read > cap)
             {
-                long r2 = m_written - target;
-                m_src.timeSamples = (int)(r2 % Len);
+                long newRead = m_written - target;
+                m_src.timeSamples = (int)(newRead % Len);
                 m_lastPos = m_src.timeSamples;
-                m_read = r2;
+                m_read = newRead;
             }
             // Before playback starts, the write head is never allowed to fall behind the read
             // head.
