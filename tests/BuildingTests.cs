@@ -2,7 +2,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
-/// <summary>Building pieces (J7), baking (J8), ragdolls (J9), tombstones (J10), trail and rock meshes (J11).</summary>
+/// <summary>Building pieces, baking, ragdolls, tombstones, trail and rock meshes.</summary>
 public class BuildingTests
 {
     /// <summary>The numbers of every "screen" summary, in order: renderers, casters, batched, batches, canvases, meshes, bodies, simulated.</summary>
@@ -18,7 +18,7 @@ public class BuildingTests
     static string[] Spawn(string prefab, params (int x, int z)[] at) => at.Select(p => "spawn " + prefab + " " + p.x + " " + p.z).ToArray();
 
     [Fact]
-    public void J7_RaidedBaseCapsCollapseThrottlesSceneAndCutsFarShadows()
+    public void RaidedBaseCapsCollapseThrottlesSceneAndCutsFarShadows()
     {
         var r = new HostRun().Run("-crowd_lowend 0 -crowd_play -crowd_pieceshadowmin 500 -crowd_pieceshadow 12",
             "wait 2", "key F7", "wait 0.3", "click Basis", "wait 4", "click Stopp", "wait 0.3", "key F7",
@@ -41,7 +41,7 @@ public class BuildingTests
     }
 
     [Fact]
-    public void J8_PiecesNearEachOtherAreBakedPerCell()
+    public void PiecesNearEachOtherAreBakedPerCell()
     {
         var r = new HostRun().Run("-crowd_lowend 0", "wait 1", "screen",
             "build wood_floor 2 2", "build wood_floor 4 2", "build woodwall 2 4", "build wood_floor -20 -20", "build woodwall -22 -20",
@@ -57,7 +57,7 @@ public class BuildingTests
     }
 
     [Fact]
-    public void J8_ShipsStayOutOfTheBatches()
+    public void ShipsStayOutOfTheBatches()
     {
         var r = new HostRun().Run("-crowd_lowend 0", "wait 1", "build wood_floor 2 2", "build wood_floor 4 2", "build Karve 6 4", "wait 3", "screen", "quit");
         r.Contains("Gebaeude backen: 2 Teile (2 Renderer) zu einem Stapel gebacken");
@@ -65,7 +65,7 @@ public class BuildingTests
     }
 
     [Fact]
-    public void J9_FarRagdollsAndThoseBeyondTenAreParked()
+    public void FarRagdollsAndThoseBeyondTenAreParked()
     {
         var r = new HostRun().Run("-crowd_lowend 0", new[] { "wait 1.5", "screen" }
             .Concat(Spawn("Player_ragdoll", Enumerable.Range(1, 12).Select(i => (2 * i, 3)).Concat(new[] { (60, 0), (60, 4), (0, 70) }).ToArray()))
@@ -78,7 +78,7 @@ public class BuildingTests
     }
 
     [Fact]
-    public void J10_TombstoneLabelsOnlyNearAndStonesFreeze()
+    public void TombstoneLabelsOnlyNearAndStonesFreeze()
     {
         var r = new HostRun().Run("-crowd_lowend 0", new[] { "wait 1.5", "screen" }
             .Concat(Spawn("Player_tombstone", (5, 0), (0, 12), (30, 0), (50, 20)))
@@ -95,7 +95,7 @@ public class BuildingTests
     }
 
     [Fact]
-    public void J11_MeshesOfDestroyedTrailsAndRocksAreFreed()
+    public void MeshesOfDestroyedTrailsAndRocksAreFreed()
     {
         var r = new HostRun().Run("-crowd_lowend 0", new[] { "wait 1.5", "screen" }
             .Concat(Spawn("rock", (5, 5), (8, 5), (5, 9)))

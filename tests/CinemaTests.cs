@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
-/// <summary>J18 cinema, J19 spawn guard, J20 event self-check, J21 sleep test, and the rules they rest on.</summary>
+/// <summary>Cinema, spawn guard, event self-check, sleep test, and the rules they rest on.</summary>
 public class CinemaTests
 {
     [Fact]

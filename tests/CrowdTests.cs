@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
-/// <summary>The crowd jobs J2-J6 and J12 through the host, and the rules they rest on.</summary>
+/// <summary>The crowd jobs (network client, LOD, impostors, ghosts and mounts, monster search, ground heights) through the host, and the rules they rest on.</summary>
 public class CrowdTests
 {
     const string Lod = "-crowd_lowend 0 ";
@@ -19,7 +19,7 @@ public class CrowdTests
     static float Ground(string line) => float.Parse(Regex.Match(line, @"ground ([-\d.]+)").Groups[1].Value, CultureInfo.InvariantCulture);
 
     [Fact]
-    public void J2_NetworkClientMovesBotsFiresTriggersKeepsRidersAndUploads()
+    public void NetworkClientMovesBotsFiresTriggersKeepsRidersAndUploads()
     {
         var r = new HostRun().Run(Lod + "-bots 3", "wait 4", "server carry 2", "wait 1", "crowd 1", "crowd 2", "wait 1", "crowd 2", "server status", "quit");
         r.Contains("CrowdNet: beim Server angemeldet", "CrowdNet: Server nimmt kompakte Bewegung an (v5)");
@@ -34,7 +34,7 @@ public class CrowdTests
     }
 
     [Fact]
-    public void J3_StatsLineTiersMatchBotDistancesAndNonAdminKeepsLodOn()
+    public void StatsLineTiersMatchBotDistancesAndNonAdminKeepsLodOn()
     {
         var r = new HostRun().Run(Lod + "-bots 60", "wait 5", "screen", "crowd", "key F8", "wait 0.5", "screen", "quit");
         string stats = r.Lines("Crowd LOD ON (F8)")[0], bands = r.Lines("[host] crowd:")[0];
@@ -49,7 +49,7 @@ public class CrowdTests
     }
 
     [Fact]
-    public void J4_FarBotsAreDrawnAsInstancedImpostors()
+    public void FarBotsAreDrawnAsInstancedImpostors()
     {
         var r = new HostRun().Run(Lod + "-bots 60", "wait 5", "screen", "quit");
         r.Contains("Impostor: Puppe fertig, ");
@@ -58,7 +58,7 @@ public class CrowdTests
     }
 
     [Fact]
-    public void J5_GhostsWithoutObjectsComeBackWhenNearPassHitsAndMountsStayUnderRiders()
+    public void GhostsWithoutObjectsComeBackWhenNearPassHitsAndMountsStayUnderRiders()
     {
         var r = new HostRun().Run(Lod + "-bots 60 -server pvpforce=1", "wait 8", "crowd 30", "ghosthit 10",
             "server bot 30 10", "server mount 20", "wait 2", "crowd 30", "crowd 20", "quit");
@@ -71,7 +71,7 @@ public class CrowdTests
     }
 
     [Fact]
-    public void J6_BenchmarkMobLogCountsSortedEnemySearches()
+    public void BenchmarkMobLogCountsSortedEnemySearches()
     {
         var r = new HostRun().Run(Lod + "-crowdbench -crowd_mobs 45 -crowd_out out", "wait 18", "quit");
         var m = Regex.Match(r.Output, @"Mobs: lebend 45, .*Gegnersuche (\d+)x / (\d+) Pruefungen");
@@ -79,7 +79,7 @@ public class CrowdTests
     }
 
     [Fact]
-    public void J12_BotSentUnderGroundIsLiftedToTheHeightmap()
+    public void BotSentUnderGroundIsLiftedToTheHeightmap()
     {
         var r = new HostRun().Run(Lod + "-bots 3", "wait 3", "crowd 1", "quit");
         string b1 = r.Lines("[host] Bot1:")[0];

@@ -5,7 +5,7 @@ using Xunit;
 public class EventTests
 {
     [Fact]
-    public void J13_ServerSettingsReachTheClient()
+    public void ServerSettingsReachTheClient()
     {
         var r = new HostRun().Run("-crowd_lowend 0 -server \"admin=1,bossnear=40,bossmax=3,spawnprot=10,saferad=30,motd=Hello\"", "wait 2", "quit");
         r.Contains("Server-Einstellungen: Boss-Beute Spieler im Umkreis 40 m, Boss-Staerke bis 3 Spieler",
@@ -24,7 +24,7 @@ public class EventTests
     }
 
     [Fact]
-    public void J14_BossLootAndStrengthFollowNearPlayers()
+    public void BossLootAndStrengthFollowNearPlayers()
     {
         var r = new HostRun().Run("-crowd_lowend 0 -bots 10 -server \"bossnear=40,bossmax=3\"", "wait 3", "mob Boss 5 5", "strike 1000", "strike 1000", "quit");
         var m = Regex.Match(r.Output, @"Boss-Beute: Boss\(Clone\) zaehlt (\d+) Spieler im Umkreis 40 m \(online 11\)");
@@ -44,7 +44,7 @@ public class EventTests
     }
 
     [Fact]
-    public void J15_EventChannelShowsAnnouncementsPinsAndWelcome()
+    public void EventChannelShowsAnnouncementsPinsAndWelcome()
     {
         var r = new HostRun().Run("-crowd_lowend 0 -server \"admin=1,motd=Hello\"", "wait 3", "type announce Hello", "wait 0.5", "screen", "audio",
             "type pin Camp", "wait 0.5", "type unpin all", "server set motd Hello", "type ev", "wait 0.5", "quit");
@@ -54,7 +54,7 @@ public class EventTests
     }
 
     [Fact]
-    public void J16_ConsoleCommandsPrintTheirReplies()
+    public void ConsoleCommandsPrintTheirReplies()
     {
         var r = new HostRun().Run("-crowd_lowend 0 -server \"admin=1,motd=Hello\"", "wait 3", "type vgroup", "type vgroup join red", "wait 0.3", "type vgroup",
             "type welcome", "type vmute Ann", "type vmute Bob", "type vunmute Ann", "type ev help", "type countdown 90s Start", "wait 0.5", "quit");

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
-/// <summary>The playtest panel (-crowd_play, J26) with its test routines, and the director (J27).</summary>
+/// <summary>The playtest panel (-crowd_play) with its test routines, and the director.</summary>
 public class PlayTests
 {
     const string Args = "-crowd_lowend 0 -crowd_play";
